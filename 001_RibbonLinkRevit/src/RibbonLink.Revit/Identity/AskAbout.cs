@@ -1,0 +1,3 @@
+namespace RibbonLink.Identity;
+
+internal enum AskAbout { Nothing, IfNothingElseTakesIt, Always }

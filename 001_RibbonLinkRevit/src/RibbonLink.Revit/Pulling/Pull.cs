@@ -1,0 +1,3 @@
+namespace RibbonLink.Pulling;
+
+internal enum PullReason { Opened, Manual, Changed, Sources, Replies, Reconnected }
