@@ -32,3 +32,6 @@ public static class ViewModes
     /// <summary>Whether the copies show in 3D.</summary>
     public static bool In3D(this ViewCopyMode mode) => mode == ViewCopyMode.ViewsAnd3D;
 }
+
+/// <summary>Where a model's markups are copied: nowhere, into the views on its sheets, or there and in 3D too.</summary>
+public enum ViewCopyMode { Off, Views, ViewsAnd3D }

@@ -37,4 +37,7 @@ namespace RibbonLink.Core.Auto
             return order;
         }
     }
+
+    /// <summary>The kind of dialog a run answers.</summary>
+    public enum AutoDialogKind { Task, Message, Other }
 }

@@ -99,4 +99,13 @@ namespace RibbonLink.Core.Auto
         public AutoScript Script { get; }
         public IReadOnlyList<AutoProblem> Problems { get; }
     }
+
+    /// <summary>One kind for each step word a script takes.</summary>
+    public enum AutoStepKind
+    {
+        Measure, PortraitSheet, Inventory, Copies, View3D, Done, Exit, Publish, Views, WaitMarks, MoveOne, Wait,
+        Undo, Sync, Save, Hide, LinkPdf, WaitRev, ZoomOne, Review, Signal, Unhide, Remove, SendDrawn, NoPublish,
+        DrawCloud, DeleteOne, Disconnect, MakeLocal, CloudStyle, CloudModel, Worksharing, WaitShow, WaitFile,
+        PaneRows, DrawText, Reconnect, EditView, WaitPublish, MakeCentral, ReviewFolder, ExportImages, Pull, Reply,
+    }
 }

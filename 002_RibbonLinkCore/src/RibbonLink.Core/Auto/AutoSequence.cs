@@ -136,4 +136,20 @@ namespace RibbonLink.Core.Auto
             }
         }
     }
+
+    /// <summary>What a tick of the sequence did.</summary>
+    public enum AutoPace { Resting, Waiting, Busy, Over }
+
+    /// <summary>Carries out the steps in the host.</summary>
+    public interface IAutoExecutor
+    {
+        /// <summary>Starts a step; Pending means it goes on and is polled.</summary>
+        StepResult Start(AutoStep step);
+
+        /// <summary>Whether a started step is over.</summary>
+        StepResult Poll(AutoStep step, long elapsedMs, bool timedOut);
+
+        /// <summary>Told once a step's result is logged.</summary>
+        void Logged(AutoStep step, StepResult result);
+    }
 }

@@ -275,3 +275,12 @@ public sealed record FillRaster(Rect Box, int WidthPx, int HeightPx, IReadOnlyLi
 /// their own style, with an optional problem description.</summary>
 public sealed record FillPlan(FillKind Kind, string? Problem, IReadOnlyList<IReadOnlyList<Pt>>? Loops,
     FillRaster? Raster, IReadOnlyList<LinePrim>? Edges, Style EdgeStyle);
+
+/// <summary>How a fill is drawn: a filled region, hatch lines, a picture, or not at all.</summary>
+public enum FillKind { Region, Lines, Picture, Nothing }
+
+/// <summary>Turns a coverage raster into PNG bytes.</summary>
+public interface IFillEncoder
+{
+    byte[] Png(FillRaster raster);
+}

@@ -139,4 +139,7 @@ namespace RibbonLink.Core.Identity
             return picks;
         }
     }
+
+    /// <summary>Why a candidate was offered: it is linked to the model, or it is not linked at all.</summary>
+    public enum LinkMatch { Link, Unlinked }
 }

@@ -52,7 +52,7 @@ namespace RibbonLink.Core.Identity
 
             // Non-shared: copy detection is path-only. A plain copy is saved elsewhere — no signal.
             bool managed = path != null && UnderAny(path, connectorRoots, paths);
-            return new ModelIdentity(managed ? ModelKind.Connector : ModelKind.Unshared, FileHome(path, f.Title));
+            return new ModelIdentity(managed ? ModelKind.Connector : ModelKind.File, FileHome(path, f.Title));
         }
 
         /// <summary>Recorded home ≠ observed home — the copy signal.</summary>

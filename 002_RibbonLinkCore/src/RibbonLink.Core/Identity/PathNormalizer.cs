@@ -41,4 +41,10 @@ namespace RibbonLink.Core.Identity
             catch (EntryPointNotFoundException) { return null; }
         }
     }
+
+    /// <summary>Turns a path into the one form two equal paths share.</summary>
+    public interface IPathNormalizer
+    {
+        string Normalize(string path);
+    }
 }

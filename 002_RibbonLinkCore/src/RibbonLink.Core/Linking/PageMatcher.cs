@@ -130,4 +130,7 @@ namespace RibbonLink.Core.Linking
             return sb.ToString();
         }
     }
+
+    /// <summary>How well a page fits a sheet, weakest first: a stronger match wins.</summary>
+    public enum MatchStrength { None, Name, Number, Published, NumberAndName, Exact }
 }

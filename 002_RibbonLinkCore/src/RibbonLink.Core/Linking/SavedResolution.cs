@@ -69,3 +69,6 @@ public sealed class PageResolution
         => Resolved.Select(r => new LinkPlacement(
             r.Page, r.Sheet, SheetFit.ToPage(r.Sheet.Outline, r.Page, r.Size.Kind), r.Size)).ToList();
 }
+
+/// <summary>What a resolved page leans on.</summary>
+public enum ResolvedBy { PublishRecord, Remembered, SheetNumber }

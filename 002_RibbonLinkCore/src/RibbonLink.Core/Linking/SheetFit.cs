@@ -167,3 +167,6 @@ public static class SheetFit
         return new Affine2(zoom, 0, 0, zoom, tx, ty);
     }
 }
+
+/// <summary>How a page's size compares with its sheet's.</summary>
+public enum SizeKind { Unknown, Same, Scaled, Different }

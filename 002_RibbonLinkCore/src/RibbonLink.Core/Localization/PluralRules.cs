@@ -82,4 +82,7 @@ namespace RibbonLink.Core.Localization
             }
         }
     }
+
+    /// <summary>A catalogue's plural rule.</summary>
+    public enum PluralRule { One, ZeroOne, None, Czech, Polish, Russian }
 }

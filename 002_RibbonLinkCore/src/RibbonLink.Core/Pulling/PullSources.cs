@@ -1,6 +1,5 @@
 namespace RibbonLink.Core.Pulling;
 
-using RibbonLink.Core.Linking.Wires;
 using RibbonLink.Core.Protocol;
 
 /// <summary>
@@ -103,4 +102,13 @@ public static class PullSources
         var pdf = files.Stamp(source.Pdf);
         return pdf is null ? null : $"{watched}+{pdf}";
     }
+}
+
+/// <summary>The files a pull looks at.</summary>
+public interface IFiles
+{
+    bool FileExists(string path);
+    bool DirectoryExists(string path);
+    IReadOnlyList<string> Files(string folder);
+    FileStamp? Stamp(string path);
 }

@@ -26,4 +26,7 @@ namespace RibbonLink.Core.Storage
         public static bool DeletableWhenGone(string nm, bool editedInRevit) =>
             !IsRevitOwned(nm) && !editedInRevit;
     }
+
+    /// <summary>What an upsert does: draw the mark again, or only rewrite its tag.</summary>
+    public enum UpsertPlan { Rebuild, MetaOnly }
 }

@@ -103,4 +103,7 @@ namespace RibbonLink.Core.Pane
             return rows;
         }
     }
+
+    /// <summary>Where a row stands with the PDF.</summary>
+    public enum SyncKind { Synced, Queued, EditedInRevit, Failed }
 }

@@ -191,7 +191,7 @@ namespace RibbonLink.Core.Linking
 			foreach (var page in pages)
 			{
 				var match = PageMatcher.Match(page, link, sheets);
-				if (match.Sheet == null || match.Strength < MatchStrength.SheetName || match.Strength >= MatchStrength.Number)
+				if (match.Sheet == null || match.Strength < MatchStrength.Number)
 					continue;
 
 				var number = PageMatcher.Number(page.Number);

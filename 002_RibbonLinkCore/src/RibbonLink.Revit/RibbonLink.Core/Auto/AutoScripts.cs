@@ -189,8 +189,8 @@ namespace RibbonLink.Core.Auto
                                  MaxSeconds.ToString("0", CultureInfo.InvariantCulture) + ")";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.WaitMarks, text, value: wait,
-                        seconds: seconds, relative: rel);
+                    return new AutoStep(AutoStepKind.WaitMarks, text, Count: wait,
+                        Seconds: seconds, Relative: rel);
                 case "move_one":
                     double dx;
                     if (args.Length != 1 || !TryFeet(args[0], out dx) || dx == 0)
@@ -200,7 +200,7 @@ namespace RibbonLink.Core.Auto
                                  MaxFeet.ToString("0", CultureInfo.InvariantCulture) + " either way)";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.MoveOne, text, feet: dx);
+                    return new AutoStep(AutoStepKind.MoveOne, text, Feet: dx);
                 case "wait":
                     double secs;
                     if (args.Length != 1 || !TrySeconds(args[0], out secs))
@@ -209,7 +209,7 @@ namespace RibbonLink.Core.Auto
                                  MaxSeconds.ToString("0", CultureInfo.InvariantCulture) + ")";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.Wait, text, seconds: secs);
+                    return new AutoStep(AutoStepKind.Wait, text, Seconds: secs);
                 default:
                     reason = name.Length == 0
                         ? "the step is empty"
@@ -248,7 +248,7 @@ namespace RibbonLink.Core.Auto
                     reason = "publish takes the number of sheets, as publish:N (1 or more), or sheet numbers, as publish:A100,A405";
                     return null;
                 }
-                return new AutoStep(AutoStepKind.Publish, text, value: publish);
+                return new AutoStep(AutoStepKind.Publish, text, Count: publish);
             }
             List<string> numbers = SheetNumbers(
                 "publish", arg,
@@ -257,7 +257,7 @@ namespace RibbonLink.Core.Auto
             return numbers == null
                 ? null
                 : new AutoStep(AutoStepKind.Publish, text,
-                    value: numbers.Count, numbers: numbers);
+                    Count: numbers.Count, Sheets: numbers);
         }
 
         // Measure: every sheet, or the sheets named.
@@ -283,7 +283,7 @@ namespace RibbonLink.Core.Auto
             return numbers == null
                 ? null
                 : new AutoStep(AutoStepKind.Measure, text,
-                    value: numbers.Count, numbers: numbers);
+                    Count: numbers.Count, Sheets: numbers);
         }
 
         /// <summary>The step's comma-separated sheet numbers, or null with reason.</summary>
@@ -386,7 +386,7 @@ namespace RibbonLink.Core.Auto
                                  MaxSeconds.ToString("0", CultureInfo.InvariantCulture) + ")";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.WaitRev, text, seconds: wring);
+                    return new AutoStep(AutoStepKind.WaitRev, text, Seconds: wring);
                 case "zoom_one":
                     return NoArgs(AutoStepKind.ZoomOne, text, args, ref reason);
                 case "review":
@@ -399,7 +399,7 @@ namespace RibbonLink.Core.Auto
                                  " (one of " + string.Join(", ", ReviewStatuses.All) + ")";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.Review, text, path: canonical);
+                    return new AutoStep(AutoStepKind.Review, text, Arg: canonical);
                 case "signal":
                     string signalName = args.Length == 1 ? args[0].Trim() : string.Empty;
                     string signalWhy;
@@ -409,7 +409,7 @@ namespace RibbonLink.Core.Auto
                                  signalWhy + ")";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.Signal, text, path: signalName);
+                    return new AutoStep(AutoStepKind.Signal, text, Arg: signalName);
                 case "unhide":
                     return NoArgs(AutoStepKind.Unhide, text, args, ref reason);
                 case "remove":
@@ -421,7 +421,7 @@ namespace RibbonLink.Core.Auto
                         reason = "send_drawn takes on or off, as send_drawn:off";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.SendDrawn, text, flag: drawn.Value);
+                    return new AutoStep(AutoStepKind.SendDrawn, text, Flag: drawn.Value);
                 case "no_publish":
                     double quiet;
                     if (args.Length != 1 || !TrySeconds(args[0], out quiet) || quiet <= 0)
@@ -431,7 +431,7 @@ namespace RibbonLink.Core.Auto
                                  MaxSeconds.ToString("0", CultureInfo.InvariantCulture) + ")";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.NoPublish, text, seconds: quiet);
+                    return new AutoStep(AutoStepKind.NoPublish, text, Seconds: quiet);
                 case "draw_cloud":
                     return NoArgs(AutoStepKind.DrawCloud, text, args, ref reason);
                 case "delete_one":
@@ -447,7 +447,7 @@ namespace RibbonLink.Core.Auto
                         reason = "cloud_style takes arcs or revision, as cloud_style:revision";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.CloudStyle, text, flag: style == "revision");
+                    return new AutoStep(AutoStepKind.CloudStyle, text, Flag: style == "revision");
                 case "cloud_model":
                     Guid accProject, accModel;
                     if (args.Length != 3 || args[0].Trim().Length == 0 ||
@@ -460,7 +460,7 @@ namespace RibbonLink.Core.Auto
                     }
                     // The region's code, then the two GUIDs, joined by bars.
                     return new AutoStep(AutoStepKind.CloudModel, text,
-                        path: args[0].Trim() + "|" + accProject.ToString("D") + "|" +
+                        Arg: args[0].Trim() + "|" + accProject.ToString("D") + "|" +
                               accModel.ToString("D"));
                 case "worksharing":
                     return NoArgs(AutoStepKind.Worksharing, text, args, ref reason);
@@ -473,7 +473,7 @@ namespace RibbonLink.Core.Auto
                                  MaxSeconds.ToString("0", CultureInfo.InvariantCulture) + ")";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.WaitShow, text, seconds: shown);
+                    return new AutoStep(AutoStepKind.WaitShow, text, Seconds: shown);
                 case "wait_file":
                     string file = args.Length == 2 ? args[0].Trim() : string.Empty;
                     double fileSeconds;
@@ -486,8 +486,8 @@ namespace RibbonLink.Core.Auto
                                      ? " (" + fileWhy + ")" : string.Empty);
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.WaitFile, text, path: file,
-                        seconds: fileSeconds);
+                    return new AutoStep(AutoStepKind.WaitFile, text, Arg: file,
+                        Seconds: fileSeconds);
                 case "pane_rows":
                     return NoArgs(AutoStepKind.PaneRows, text, args, ref reason);
                 case "draw_text":
@@ -508,8 +508,8 @@ namespace RibbonLink.Core.Auto
                                  MaxSeconds.ToString("0", CultureInfo.InvariantCulture) + ")";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.WaitPublish, text, value: waitFor,
-                        seconds: waitSeconds);
+                    return new AutoStep(AutoStepKind.WaitPublish, text, Count: waitFor,
+                        Seconds: waitSeconds);
                 case "make_central":
                     return NoArgs(AutoStepKind.MakeCentral, text, args, ref reason);
                 case "review_folder":
@@ -521,7 +521,7 @@ namespace RibbonLink.Core.Auto
                                  " (a path relative to out is in out)";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.ReviewFolder, text, path: folder);
+                    return new AutoStep(AutoStepKind.ReviewFolder, text, Arg: folder);
                 case "export_images":
                     return NoArgs(AutoStepKind.ExportImages, text, args, ref reason);
                 case "pull":
@@ -535,7 +535,7 @@ namespace RibbonLink.Core.Auto
                                  " (a path relative to out is read from there)";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.Pull, text, path: required);
+                    return new AutoStep(AutoStepKind.Pull, text, Arg: required);
                 case "reply":
                     string reply = (rest ?? string.Empty).Trim();
                     if (reply.Length == 0 || reply.Length > AutoScripts.MaxReplyText)
@@ -546,14 +546,14 @@ namespace RibbonLink.Core.Auto
                                  " characters)";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.Reply, text, path: reply);
+                    return new AutoStep(AutoStepKind.Reply, text, Arg: reply);
                 default:
                     known = false;
                     return null;
             }
         }
 
-        // A required argument path: quotes and the ends' blanks off it.
+        // A required argument Arg: quotes and the ends' blanks off it.
         private static string PathArg(string text)
         {
             return (text ?? string.Empty).Trim().Trim('"').Trim();
@@ -622,4 +622,7 @@ namespace RibbonLink.Core.Auto
                 string.IsNullOrWhiteSpace(reason) ? "no reason given" : reason);
         }
     }
+
+    /// <summary>Where a step stands.</summary>
+    public enum StepState { Done, Pending, Failed }
 }

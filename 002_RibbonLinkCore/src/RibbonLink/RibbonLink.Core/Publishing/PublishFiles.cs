@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Text;
 using RibbonLink.Core.Geometry;
-using RibbonLink.Core.Json;
 using RibbonLink.Core.Protocol;
 
 namespace RibbonLink.Core.Publishing

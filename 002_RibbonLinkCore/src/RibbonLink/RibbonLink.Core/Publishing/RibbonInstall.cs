@@ -1,5 +1,4 @@
 using System;
-using RibbonLink.Core.Json;
 
 namespace RibbonLink.Core.Publishing
 {

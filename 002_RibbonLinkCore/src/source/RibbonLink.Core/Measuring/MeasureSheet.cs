@@ -44,7 +44,7 @@ public sealed record MeasureSheet(string Number, string Name, string TitleBlock,
         ["pdf"] = Pdf,
         ["page"] = Page,
         ["markers"] = J.Of(Markers, m => m.ToJson()),
-        ["fill"] = Fill?.ToJson() ?? JValue.CreateNull(),
+        ["fill"] = (JToken?)Fill?.ToJson() ?? JValue.CreateNull(),
         ["viewports"] = J.Of(Viewports, v => v.ToJson()),
         ["errors"] = J.Of(Errors),
     };

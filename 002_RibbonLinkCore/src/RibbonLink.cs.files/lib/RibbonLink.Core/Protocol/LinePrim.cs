@@ -97,3 +97,6 @@ public sealed record ImagePrim(string Path, Rect Rect) : Prim
         return o;
     }
 }
+
+/// <summary>How a text lines up on its anchor; on the wire "left", "center" or "right".</summary>
+public enum Align { Left, Center, Right }
