@@ -240,7 +240,7 @@ namespace RibbonLink.Apply
             var existing = MarkupFinder.ElementsOf(Doc, prior);
 
             if (prior != null && RvtMarks.PlanUpsert(mark.Nm, existing.Count > 0)
-                == UpsertPlan.Update)
+                == UpsertPlan.MetaOnly)
                 return UpdateReview(prior, mark);
 
             MarkupFinder.Delete(Doc, existing);

@@ -7,8 +7,6 @@ using RibbonLink.Publishing;
 
 namespace RibbonLink.Apply;
 
-internal enum Role { Line, Text, Fill }
-
 // Drains the link's queue inside the Revit API context. External events are the
 // documented way to get there from outside Revit's thread.
 internal sealed class Writer : IExternalEventHandler

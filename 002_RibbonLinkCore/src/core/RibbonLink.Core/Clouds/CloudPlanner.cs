@@ -98,7 +98,7 @@ namespace RibbonLink.Core.Clouds
         /// <param name="why">
         /// Why this was the form taken -- null when no cloud was asked for.
         /// </param>
-        public static CloudPlan Arcs(Mark mark, string? why)
+        public static CloudPlan Arcs(Mark mark, string? why = null)
         {
             List<PlannedPrim> prims = new();
             for (int i = 0; i < mark.Prims.Count; i++)

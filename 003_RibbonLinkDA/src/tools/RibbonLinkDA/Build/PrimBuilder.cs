@@ -127,11 +127,11 @@ namespace RibbonLink.Apply
             {
                 case FillKind.Region:
                     return One(Region(plan.Loops, style));
-                case FillKind.PictureInsteadOfHatch:
+                case FillKind.Picture:
                     FillRaster r = plan.Raster;
                     string path = FillFiles.Write(Encoder.Png(r));
                     return Image(new ImagePrim(path, r.Box), null);
-                case FillKind.Outline:
+                case FillKind.Lines:
                     var made = new List<DbElement>();
                     try
                     {

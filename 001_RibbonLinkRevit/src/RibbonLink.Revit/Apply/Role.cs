@@ -1,0 +1,3 @@
+namespace RibbonLink.Apply;
+
+internal enum Role { Line, Text, Fill }
