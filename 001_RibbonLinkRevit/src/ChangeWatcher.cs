@@ -114,7 +114,7 @@ namespace RibbonLink.Watching
             List<string> touched = new List<string>();
             ElementOwner o = default;
             foreach (ElementId deleted in e.GetDeletedElementIds())
-                if (state.Marks.TryOwner(deleted.Value, ref o)) touched.Add(o.Sheet);
+                if (state.Marks.TryOwner(deleted.Value, out o)) touched.Add(o.Sheet);
             List<ElementId> modified = new List<ElementId>(e.GetAddedElementIds());
             modified.AddRange(e.GetModifiedElementIds());
             foreach (ElementId id in modified)
@@ -176,7 +176,7 @@ namespace RibbonLink.Watching
         private static void Note(Document doc, DocState state, string link, long element)
         {
             ElementOwner owner = default;
-            if (!state.Marks.TryOwner(element, ref owner)) return;
+            if (!state.Marks.TryOwner(element, out owner)) return;
             EditKey key = new EditKey(MarkStore.KeyOf(doc), owner.Sheet, owner.Nm);
             if (!Edits.ContainsKey(key))
             {

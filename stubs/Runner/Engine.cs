@@ -56,6 +56,7 @@ public static class Engine
             var candidate = Path.Combine(folder, name.Name + ".dll");
             return File.Exists(candidate) ? context.LoadFromAssemblyPath(candidate) : null;
         };
-        return AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.GetFullPath(path));
+        // By name, so a host that already has the assembly (a test that references it) keeps its own.
+        return AssemblyLoadContext.Default.LoadFromAssemblyName(AssemblyName.GetAssemblyName(Path.GetFullPath(path)));
     }
 }

@@ -239,7 +239,7 @@ internal sealed class PrimBuilder
                 return Image(new ImagePrim(file, raster.Box), null);
             }
 
-            case FillKind.Edges:
+            case FillKind.Lines:
             {
                 List<Element> edges = new();
                 try

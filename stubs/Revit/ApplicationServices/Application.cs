@@ -30,7 +30,15 @@ namespace Autodesk.Revit.ApplicationServices
             remove => Session.DocumentClosingHandlers -= value;
         }
 
+        public event EventHandler<DocumentSavedEventArgs> DocumentSaved
+        {
+            add => Session.DocumentSavedHandlers += value;
+            remove => Session.DocumentSavedHandlers -= value;
+        }
+
         public string VersionNumber => "2027";
+        public string SubVersionNumber => "2027.0";
+        public string Username => Environment.UserName;
         public string VersionName => "Autodesk Revit 2027 (stand-in)";
         public string VersionBuild => "27.0.0.0";
         public string Language => "English_USA";
@@ -43,6 +51,7 @@ namespace Autodesk.Revit.ApplicationServices
         internal EventHandler<DocumentChangedEventArgs> DocumentChangedHandlers;
         internal EventHandler<DocumentOpenedEventArgs> DocumentOpenedHandlers;
         internal EventHandler<DocumentClosingEventArgs> DocumentClosingHandlers;
+        internal EventHandler<DocumentSavedEventArgs> DocumentSavedHandlers;
 
         internal Application() { }
 
@@ -75,6 +84,8 @@ namespace Autodesk.Revit.ApplicationServices
             return OpenDocumentFile(file);
         }
 
+        internal void Saved(Document doc) => DocumentSavedHandlers?.Invoke(this, new DocumentSavedEventArgs(doc));
+
         internal void Changed(DocumentChangedEventArgs change) => DocumentChangedHandlers?.Invoke(this, change);
 
         internal void Closed(Document doc)
@@ -102,6 +113,12 @@ namespace Autodesk.Revit.DB.Events
     public class DocumentOpenedEventArgs : EventArgs
     {
         internal DocumentOpenedEventArgs(Document doc) { Document = doc; }
+        public Document Document { get; }
+    }
+
+    public class DocumentSavedEventArgs : EventArgs
+    {
+        internal DocumentSavedEventArgs(Document doc) { Document = doc; }
         public Document Document { get; }
     }
 

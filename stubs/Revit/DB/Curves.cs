@@ -98,6 +98,8 @@ namespace Autodesk.Revit.DB
 
         public XYZ Center => _center;
         public double Radius => _radius;
+        public XYZ XDirection => _x;
+        public XYZ YDirection => _y;
 
         public override Curve CreateTransformed(Transform t) => new Arc(t.OfPoint(_a), t.OfPoint(_b), t.OfPoint(_m));
 
@@ -126,13 +128,21 @@ namespace Autodesk.Revit.DB
             _c = c; _rx = rx; _ry = ry; _xDir = xDir; _yDir = yDir; _t0 = t0; _t1 = t1;
         }
 
-        public static Curve CreateCurve(XYZ center, double radiusX, double radiusY, XYZ xDirection, XYZ yDirection,
+        public static Ellipse CreateCurve(XYZ center, double radiusX, double radiusY, XYZ xDirection, XYZ yDirection,
             double startParameter, double endParameter)
         {
             if (radiusX <= 0 || radiusY <= 0 || endParameter <= startParameter)
                 throw new Exceptions.ArgumentOutOfRangeException("The radii must be positive and the end after the start.");
             return new Ellipse(center, radiusX, radiusY, xDirection.Normalize(), yDirection.Normalize(), startParameter, endParameter);
         }
+
+        public XYZ Center => _c;
+        public XYZ XDirection => _xDir;
+        public XYZ YDirection => _yDir;
+        public double RadiusX => _rx;
+        public double RadiusY => _ry;
+        public bool IsClosed => _t1 - _t0 >= 2 * Math.PI - 1e-9;
+        public double GetEndParameter(int index) => index == 0 ? _t0 : _t1;
 
         protected override double Start => _t0;
         protected override double End => _t1;

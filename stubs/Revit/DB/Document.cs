@@ -93,6 +93,7 @@ namespace Autodesk.Revit.DB
         {
             if (_open.Count > 0) throw new Exceptions.InvalidOperationException("A transaction is open.");
             Write(File);
+            Application.Saved(this);
         }
 
         public void Save(SaveOptions options) => Save();
@@ -239,6 +240,22 @@ namespace Autodesk.Revit.DB
         }
 
         internal int Depth => _open.Count;
+
+        /// <summary>A transaction group's start: the model, and how many undo steps there were.</summary>
+        internal (Snapshot, int) BeginGroup()
+        {
+            if (_open.Count > 0) throw new Exceptions.InvalidOperationException("A transaction is open.");
+            return (Take(), _undo.Count);
+        }
+
+        /// <summary>Rolls the group back: the model as it was, and its transactions off the undo list.</summary>
+        internal void RollBackGroup((Snapshot Before, int Undo) start, string name)
+        {
+            var now = Take();
+            Restore(start.Before);
+            _undo.RemoveRange(start.Undo, _undo.Count - start.Undo);
+            Application.Changed(Changes(now, UndoOperation.TransactionGroupRolledBack, name));
+        }
 
         internal void Begin()
         {

@@ -62,6 +62,8 @@ namespace Autodesk.Revit.DB
         /// <summary>The box around what the element draws, in model (or sheet) coordinates.</summary>
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBoxXYZ.Around(Points());
 
+        public bool IsHidden(View view) => view.IsElementHidden(Id);
+
         public IList<ElementId> GetDependentElements(ElementFilter filter) =>
             Doc.Dependents(this).Where(e => filter == null || filter.PassesFilter(e)).Select(e => e.Id).ToList();
 

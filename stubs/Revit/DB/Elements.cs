@@ -75,6 +75,8 @@ namespace Autodesk.Revit.DB
 
     public class ViewSheet : View
     {
+        public bool IsPlaceholder => Bool("placeholder");
+
         public string SheetNumber { get => Str("number") ?? string.Empty; set => Put("number", value); }
 
         /// <summary>The title block's extent on the paper, in feet.</summary>
@@ -169,6 +171,9 @@ namespace Autodesk.Revit.DB
         public string Text { get => Str("text") ?? string.Empty; set => Put("text", value); }
         public double Width { get => Num("width") ?? 0; set => Put("width", value); }
         public TextNoteType TextNoteType => Doc.GetElement(GetTypeId()) as TextNoteType;
+
+        /// <summary>The direction the text runs in.</summary>
+        public XYZ BaseDirection => new XYZ(Math.Cos(Num("rotation") ?? 0), Math.Sin(Num("rotation") ?? 0), 0);
 
         public HorizontalTextAlignment HorizontalAlignment =>
             Enum.TryParse<HorizontalTextAlignment>(Str("h_align"), out var a) ? a : HorizontalTextAlignment.Left;
@@ -365,6 +370,8 @@ namespace Autodesk.Revit.DB
 
     public class ElementType : Element
     {
+        public string FamilyName => Str("family") ?? string.Empty;
+
         /// <summary>A copy of the type under a new name.</summary>
         public ElementType Duplicate(string name)
         {
@@ -490,6 +497,8 @@ namespace Autodesk.Revit.DB
         public int Size => _all.Count;
         public bool Contains(string name) => _all.Any(c => c.Name == name);
         public Category get_Item(string name) => _all.FirstOrDefault(c => c.Name == name);
+        [System.Runtime.CompilerServices.IndexerName("Of")]
+        public Category this[string name] => get_Item(name);
         public IEnumerator<Category> GetEnumerator() => _all.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -501,6 +510,8 @@ namespace Autodesk.Revit.DB
         internal Categories(Document doc) { _doc = doc; }
 
         public Category get_Item(BuiltInCategory category) => _doc.CategoryOf((long)category);
+        [System.Runtime.CompilerServices.IndexerName("Of")]
+        public Category this[BuiltInCategory category] => get_Item(category);
 
         public Category NewSubcategory(Category parent, string name)
         {
@@ -533,6 +544,10 @@ namespace Autodesk.Revit.DB
         internal OverrideGraphicSettings(JObject values) { _values = (JObject)values?.DeepClone() ?? new JObject(); }
 
         internal JObject ToJson() => _values;
+
+        public int ProjectionLineWeight => (int?)_values["line_weight"] ?? -1;
+        public Color SurfaceForegroundPatternColor => _values["fill_color"] is JArray c ? new Color((byte)c[0], (byte)c[1], (byte)c[2]) : null;
+        public int Transparency => (int?)_values["transparency"] ?? 0;
 
         public Color ProjectionLineColor => _values["line_color"] is JArray c ? new Color((byte)c[0], (byte)c[1], (byte)c[2]) : null;
 

@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB.Events): what a committed or undone transaction changed.
 namespace Autodesk.Revit.DB.Events
 {
-    public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone }
+    public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone, TransactionGroupRolledBack }
 
     public class DocumentChangedEventArgs : EventArgs
     {

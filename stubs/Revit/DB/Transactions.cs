@@ -96,6 +96,45 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public class TransactionGroup : IDisposable
+    {
+        private readonly Document _doc;
+        private readonly string _name;
+        private (Document.Snapshot, int)? _start;
+
+        public TransactionGroup(Document doc, string name) { _doc = doc; _name = name; }
+
+        public TransactionStatus Start()
+        {
+            _start = _doc.BeginGroup();
+            return TransactionStatus.Started;
+        }
+
+        public TransactionStatus Assimilate() => Commit();
+
+        public TransactionStatus Commit()
+        {
+            if (_start == null) throw new Exceptions.InvalidOperationException("The group has not started.");
+            _start = null;
+            return TransactionStatus.Committed;
+        }
+
+        public TransactionStatus RollBack()
+        {
+            if (_start is not { } start) throw new Exceptions.InvalidOperationException("The group has not started.");
+            _start = null;
+            _doc.RollBackGroup(start, _name);
+            return TransactionStatus.RolledBack;
+        }
+
+        public bool HasStarted() => _start != null;
+
+        public void Dispose()
+        {
+            if (_start != null) RollBack();
+        }
+    }
+
     public sealed class FailureHandlingOptions
     {
         internal IFailuresPreprocessor Preprocessor { get; private set; }

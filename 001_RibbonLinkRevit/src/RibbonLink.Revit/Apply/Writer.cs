@@ -4,6 +4,7 @@ using RibbonLink.Core.Protocol;
 using RibbonLink.Identity;
 using RibbonLink.Markups;
 using RibbonLink.Publishing;
+using Result = RibbonLink.Core.Protocol.Result;
 
 namespace RibbonLink.Apply;
 

@@ -235,7 +235,7 @@ namespace RibbonLink.Pulling
             // The manifest that puts the resolved pages on their sheets, handed
             // to the second read.
             Publish manifest = LinkManifest.Build(job.Home, job.Link, source.Pdf,
-                resolution.Placements(), new Dictionary<string, SheetInput>(), outputFile: null);
+                resolution.Placements(), new Dictionary<string, SheetInput>(), title: null);
             string manifestFile = Path.Combine(dir, Path.GetFileNameWithoutExtension(source.Pdf) + ".place.json");
             File.WriteAllText(manifestFile, PublishFiles.Manifest(manifest), new System.Text.UTF8Encoding(false));
 

@@ -20,7 +20,7 @@ namespace RibbonLink.Pulling
         /// <summary>A pull on activation, a manual one and one for changed
         /// sources ask for every source. Any other applies the decision the pull
         /// triggers make.</summary>
-        public bool Force  => Reason == PullReason.Activated || Reason == PullReason.Manual || Reason == PullReason.Sources;
+        public bool Force  => Reason == PullReason.Opened || Reason == PullReason.Manual || Reason == PullReason.Sources;
 
         /// <summary>Whether the pull was asked for by hand.</summary>
         public bool Manual => Reason == PullReason.Manual;

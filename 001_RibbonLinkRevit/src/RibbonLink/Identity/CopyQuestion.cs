@@ -1,3 +1,4 @@
+using Autodesk.Revit.UI;
 using System.Collections.Concurrent;
 using RibbonLink.Auto;
 using RibbonLink.Core;

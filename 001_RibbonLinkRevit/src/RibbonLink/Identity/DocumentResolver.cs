@@ -1,3 +1,5 @@
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using RibbonLink.Apply;
 using RibbonLink.Core.Identity;
 using RibbonLink.Core.Protocol;
@@ -208,7 +210,7 @@ internal static class DocumentResolver
             var doc = open[candidate.Index];
             var info = ModelReader.Read(doc);
 
-            if (candidate.Match == LinkMatch.Recorded)
+            if (candidate.Match == LinkMatch.Link)
             {
                 pairs.Add(new Target(doc, sheets[candidate.Index]!, info, records[candidate.Index]!));
                 continue;

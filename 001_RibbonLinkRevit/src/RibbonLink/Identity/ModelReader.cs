@@ -1,6 +1,9 @@
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using RibbonLink.Apply;
 using RibbonLink.Core.Identity;
 using RibbonLink.Core.Protocol;
+using RibbonLink.Storage;
 
 namespace RibbonLink.Identity;
 

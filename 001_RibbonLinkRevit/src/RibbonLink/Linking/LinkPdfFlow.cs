@@ -1,3 +1,6 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Microsoft.Win32;
 using RibbonLink.Apply;
 using RibbonLink.Core.Batch;
 using RibbonLink.Core.Linking;

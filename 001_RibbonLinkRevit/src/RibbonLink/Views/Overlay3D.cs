@@ -178,7 +178,7 @@ namespace RibbonLink.Views
         {
             var key = MarkStore.KeyOf(doc);
             // A project draws its copies in 3D only when the copy mode of its model says so.
-            var modes = ModelReader.IsProject(doc) ? UserSettings.Current.ViewsOf(ModelReader.Read(doc).Home) : ViewCopyMode.Undecided;
+            var modes = ModelReader.IsProject(doc) ? UserSettings.Current.ViewsOf(ModelReader.Read(doc).Home) : ViewCopyMode.Off;
             DocOverlay built = null;
             int lines = 0;
             bool had;
