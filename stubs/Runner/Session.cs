@@ -9,6 +9,13 @@
 //   state                        print the active model, view, selection and zoom
 //   save                         save the active model
 //   wait <ms>                    keep idling for a while
+//   move <id> <dx> <dy>          move an element by so many feet, as the Move tool does
+//   edit <id> <text>             change a text note's text
+//   delete <ids>                 delete elements
+//   draw text <x> <y> <text>     draw a text note on the active view
+//   draw cloud <x0> <y0> <x1> <y1>  draw a revision cloud (a rectangle, on the latest revision) on the active view
+//   undo                         undo the last transaction
+//   redraw                       redraw the active view; print what the DirectContext3D servers drew
 //   exit                         OnShutdown, save the open models, quit
 using System.Collections.Concurrent;
 using System.Xml.Linq;
@@ -75,6 +82,12 @@ public sealed class Session
                 case "save": Active.Save(); break;
                 case "state": State(); break;
                 case "wait": Wait(int.Parse(rest)); break;
+                case "move": Edit("Move", () => ElementTransformUtils.MoveElement(Active, Find(Words(rest)[0]).Id, new XYZ(Num(rest, 1), Num(rest, 2), 0))); break;
+                case "edit": Edit("Edit Text", () => ((TextNote)Find(Words(rest)[0])).Text = rest[(rest.IndexOf(' ') + 1)..]); break;
+                case "delete": Edit("Delete", () => Active.Delete(Words(rest).Select(w => Find(w).Id).ToList())); break;
+                case "draw": Draw(rest); break;
+                case "undo": if (!Active.Undo()) Console.WriteLine("nothing to undo"); break;
+                case "redraw": Redraw(); break;
                 case "exit": Exit(); return false;
                 default: Console.WriteLine("unknown: " + verb); break;
             }
@@ -96,6 +109,45 @@ public sealed class Session
                           $"selected [{string.Join(" ", ui.Selection.GetElementIds())}]; zoom {zoom[0]} {zoom[1]}");
     }
 
+    /// <summary>A user's edit: one transaction, under the name Revit gives it.</summary>
+    private void Edit(string name, Action edit)
+    {
+        using var t = new Transaction(Active, name);
+        t.Start();
+        edit();
+        t.Commit();
+    }
+
+    /// <summary>A text note, or a revision cloud on the latest revision, drawn on the active view.</summary>
+    private void Draw(string what)
+    {
+        var view = _app.ActiveUIDocument.ActiveView;
+        Element drawn = null;
+        if (what.StartsWith("text "))
+            Edit("Text", () => drawn = TextNote.Create(Active, view.Id, new XYZ(Num(what, 1), Num(what, 2), 0),
+                string.Join(' ', Words(what).Skip(3)), new TextNoteOptions(Active.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType))));
+        else if (what.StartsWith("cloud "))
+        {
+            XYZ a = new(Num(what, 1), Num(what, 2), 0), b = new(Num(what, 3), Num(what, 2), 0), c = new(Num(what, 3), Num(what, 4), 0), d = new(Num(what, 1), Num(what, 4), 0);
+            Edit("Revision Cloud", () => drawn = RevisionCloud.Create(Active, view, Revision.GetAllRevisionIds(Active).LastOrDefault() ?? ElementId.InvalidElementId,
+                new List<Curve> { Line.CreateBound(a, b), Line.CreateBound(b, c), Line.CreateBound(c, d), Line.CreateBound(d, a) }));
+        }
+        else throw new ArgumentException("draw text or draw cloud");
+        Console.WriteLine($"drew {drawn.GetType().Name} {drawn.Id}");
+    }
+
+    /// <summary>Revit redrawing the active view: what the DirectContext3D servers flushed.</summary>
+    private void Redraw()
+    {
+        var view = _app.ActiveUIDocument.ActiveView;
+        DirectContext3DHost.Draw(view);
+        var (buffers, lines) = DirectContext3DHost.Drawn[view.Id];
+        Console.WriteLine($"redrew {view.Name}: {buffers} buffers, {lines} lines");
+    }
+
+    private static string[] Words(string text) => text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    private static double Num(string text, int word) => double.Parse(Words(text)[word], System.Globalization.CultureInfo.InvariantCulture);
+
     public void Wait(int ms)
     {
         var until = Environment.TickCount64 + ms;
@@ -115,7 +167,8 @@ public sealed class Session
 
     private bool Command(string name)
     {
-        var type = _assembly.GetTypes().SingleOrDefault(t => t.Name == name || t.FullName == name)
+        // As clicking a button does: the class its button names (the assembly's WPF types can't load here).
+        var type = _assembly.GetType(_app.GetRibbonPanels().SelectMany(p => p.Buttons).FirstOrDefault(b => b.Name == name)?.ClassName ?? name)
                    ?? throw new ArgumentException("no command " + name);
         string message = null;
         var result = ((IExternalCommand)Activator.CreateInstance(type)).Execute(new ExternalCommandData(_app), ref message, new ElementSet());

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB): the element and its parameters. Every element
+// Stand-in for the Revit API (Autodesk.Revit.DB): the element, moving it, and its parameters. Every element
 // keeps its state in one JSON object, so a model is saved, loaded and rolled back as plain data.
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Newtonsoft.Json.Linq;
@@ -94,6 +94,17 @@ namespace Autodesk.Revit.DB
 
         internal void Put(string key, XYZ p) => Put(key, Model.Json(p));
         internal void Put(string key, ElementId id) => Put(key, id == null ? null : new JValue(id.Value));
+    }
+
+    /// <summary>Moving elements, as the Move tool does.</summary>
+    public static class ElementTransformUtils
+    {
+        public static void MoveElement(Document doc, ElementId id, XYZ translation)
+        {
+            var element = doc.GetElement(id) ?? throw new Exceptions.ArgumentException("The element does not exist: " + id);
+            doc.Modifying();
+            element.Move(translation);
+        }
     }
 
     public class Parameter

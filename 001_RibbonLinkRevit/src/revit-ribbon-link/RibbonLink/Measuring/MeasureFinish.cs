@@ -154,8 +154,12 @@ internal sealed class MeasureFinish
             Log.Write($"measure: the result window is not shown in a scripted run; the summary is in {_folder}");
             return;
         }
-        MeasureResultDialog.Show(_owner, lines, _folder);
+        ShowWindow(lines);
     }
+
+    // The window on its own, so that nothing else here needs WPF loaded.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void ShowWindow(IReadOnlyList<string> lines) => MeasureResultDialog.Show(_owner, lines, _folder);
 
     private void Done() => _active = null;
 
