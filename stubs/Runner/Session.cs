@@ -115,7 +115,7 @@ public sealed class Session
 
     private bool Command(string name)
     {
-        var type = _assembly.GetTypes().SingleOrDefault(t => t.Name == name || t.FullName == name)
+        var type = _assembly.GetExportedTypes().SingleOrDefault(t => t.Name == name || t.FullName == name)
                    ?? throw new ArgumentException("no command " + name);
         string message = null;
         var result = ((IExternalCommand)Activator.CreateInstance(type)).Execute(new ExternalCommandData(_app), ref message, new ElementSet());

@@ -24,6 +24,8 @@ public sealed class AddIn : IDisposable
         Environment.SetEnvironmentVariable("RIBBON_LINK_PIPE", Pipe);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        // The user's folders exist on Windows; here .NET names none (ReviewStore.Path, UserSettings) until they do.
+        foreach (var folder in new[] { "data", "config" }) Directory.CreateDirectory(Path.Combine(Root, folder));
         _ = Task.Run(Serve);
         Session = new Session(Path.Combine(AppContext.BaseDirectory, "RibbonLink.addin"));
         Until(() => _writer != null);

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RibbonLink.Apply;
@@ -19,13 +20,26 @@ namespace RibbonLink.Markups
         private static string _pull = string.Empty;
         private static IReadOnlyList<string> _toLink = new string[0];
         private static Action<PaneSnapshot> _show;
+        private static Action<string> _said;
+        private static ExternalEvent _act;
+        private static readonly ConcurrentQueue<Func<UIApplication, string>> Acts = new ConcurrentQueue<Func<UIApplication, string>>();
 
         /// <summary>What the pane shows now.</summary>
         public static PaneSnapshot Current { get; private set; } =
             new PaneSnapshot(string.Empty, string.Empty, new PaneRow[0], string.Empty, new string[0]);
 
-        public static void Register(UIControlledApplication ui) =>
+        public static void Register(UIControlledApplication ui)
+        {
+            _act = ExternalEvent.Create(new Actor());
             ui.RegisterDockablePane(PaneId, L.T("Red Ribbon Markups"), new Provider());
+        }
+
+        /// <summary>A row action of the view (<see cref="PaneActions"/>), run where Revit allows it; what it says goes back to the view.</summary>
+        public static void Act(Func<UIApplication, string> action)
+        {
+            Acts.Enqueue(action);
+            _act?.Raise();
+        }
 
         /// <summary>The last pull's summary, and the PDFs it found that are not linked yet.</summary>
         public static void SetPull(string text, IReadOnlyList<string> toLink)
@@ -70,8 +84,24 @@ namespace RibbonLink.Markups
             {
                 var view = new PaneView();
                 _show = view.Show;
+                _said = view.Say;
                 view.Show(Current);
                 data.FrameworkElement = view;
+            }
+        }
+
+        /// <summary>Runs the view's row actions in the Revit API context.</summary>
+        private sealed class Actor : IExternalEventHandler
+        {
+            public string GetName() => "Ribbon markups pane";
+
+            public void Execute(UIApplication app)
+            {
+                while (Acts.TryDequeue(out var action))
+                {
+                    var said = action(app);
+                    _said?.Invoke(said);
+                }
             }
         }
     }
