@@ -10,6 +10,7 @@
 //   save                         save the active model
 //   wait <ms>                    keep idling for a while
 //   exit                         OnShutdown, save the open models, quit
+// An add-in that posts Exit Revit (PostCommand) ends the session the same way, at the next idle.
 using System.Collections.Concurrent;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
@@ -48,6 +49,12 @@ public sealed class Session
         while (true)
         {
             _app.Idle();
+            if (_app.Posted.TryDequeue(out var posted) && posted.Command == PostableCommand.ExitRevit)
+            {
+                Console.WriteLine("> exit (posted by the add-in)");
+                Exit();
+                return;
+            }
             if (!lines.TryTake(out var line, 50))
             {
                 if (lines.IsCompleted) line = "exit";

@@ -12,7 +12,7 @@ namespace RibbonLink.Tests;
 /// </summary>
 public sealed class AddIn : IDisposable
 {
-    public const string Pipe = "ribbon-link-tests";
+    public static readonly string Pipe = "ribbon-link-tests-" + Environment.ProcessId;
     private readonly NamedPipeServerStream _pipe = new(Pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
     private readonly BlockingCollection<JObject> _heard = new();
     private StreamWriter _writer;

@@ -3,6 +3,7 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using RibbonLink.Apply;
+using RibbonLink.Auto;
 using RibbonLink.Core.Localization;
 using RibbonLink.Markups;
 using RibbonLink.Identity;
@@ -35,6 +36,7 @@ public sealed class App : IExternalApplication
         ui.ControlledApplication.DocumentClosing += OnClosing;
         ui.ControlledApplication.DocumentSaved += OnSaved;
         ui.Idling += OnIdling;
+        AutoRun.Start(ui, Environment.GetEnvironmentVariable(AutoRun.ScriptVariable));
         Log.Write("started");
         return Result.Succeeded;
     }
@@ -45,6 +47,7 @@ public sealed class App : IExternalApplication
         ui.ControlledApplication.DocumentClosing -= OnClosing;
         ui.ControlledApplication.DocumentSaved -= OnSaved;
         ui.Idling -= OnIdling;
+        AutoRun.Stop();
         PullService.Stop();
         MeasureFinish.Detach();
         Overlay3D.Stop();

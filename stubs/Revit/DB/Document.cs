@@ -38,6 +38,8 @@ namespace Autodesk.Revit.DB
         public bool IsDetached => (bool?)_info["detached"] ?? false;
         public bool IsModifiable => _open.Count > 0;
         public bool IsValidObject => !_closed;
+        /// <summary>Whether a change was committed or undone since the model was opened or saved.</summary>
+        public bool IsModified { get; private set; }
         public Guid WorksharingCentralGUID => Guid.TryParse((string)_info["central_guid"], out var g) ? g : Guid.Empty;
 
         public ModelPath GetCloudModelPath()
@@ -93,6 +95,7 @@ namespace Autodesk.Revit.DB
         {
             if (_open.Count > 0) throw new Exceptions.InvalidOperationException("A transaction is open.");
             Write(File);
+            IsModified = false;
             Application.Saved(this);
         }
 
@@ -271,6 +274,7 @@ namespace Autodesk.Revit.DB
             if (_open.Count > 0 || name == null) return;
             var change = Changes(before, UndoOperation.TransactionCommitted, name);
             if (change.Any) _undo.Add((name, before));
+            IsModified |= change.Any;
             Application.Changed(change);
         }
 
@@ -282,6 +286,7 @@ namespace Autodesk.Revit.DB
             _undo.RemoveAt(_undo.Count - 1);
             var now = Take();
             Restore(before);
+            IsModified = true;
             Application.Changed(Changes(now, UndoOperation.TransactionUndone, name));
             return true;
         }

@@ -281,11 +281,28 @@ namespace Autodesk.Revit.DB
         public static IList<ElementId> GetAllRevisionIds(Document doc) =>
             doc.Elements<Revision>().OrderBy(r => r.SequenceNumber).Select(r => r.Id).ToList();
 
+        /// <summary>A new revision, last in sequence.</summary>
+        public static Revision Create(Document doc) => doc.Add(new Revision(), new JObject
+        {
+            ["category"] = (long)BuiltInCategory.OST_Revisions,
+            ["sequence"] = doc.Elements<Revision>().Select(r => r.SequenceNumber).DefaultIfEmpty(0).Max() + 1,
+        });
+
         public int SequenceNumber => (int)(Num("sequence") ?? Id.Value);
         public string RevisionDate => Str("date") ?? string.Empty;
         public string Description => Str("description") ?? string.Empty;
         public bool Issued => Bool("issued");
         public string RevisionNumber => Str("number") ?? SequenceNumber.ToString();
+    }
+
+    /// <summary>Moves elements, as the Move tool does: what each draws goes by the vector.</summary>
+    public static class ElementTransformUtils
+    {
+        public static void MoveElements(Document doc, ICollection<ElementId> ids, XYZ translation)
+        {
+            doc.Modifying();
+            foreach (var id in ids) (doc.GetElement(id) ?? throw new Exceptions.ArgumentException("The element does not exist: " + id)).Move(translation);
+        }
     }
 
     public class ImageType : ElementType

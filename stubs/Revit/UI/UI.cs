@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (Autodesk.Revit.UI): the user interface an add-in sees (its start,
 // ribbon panels and buttons, commands, external events, the active document and view, selection,
-// zoom, task dialogs shown as text) and the Idling event. The runner plays the user's part.
+// zoom, task dialogs shown as text, posted commands) and the Idling event. The runner plays the user's part.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Events;
@@ -151,6 +151,11 @@ namespace Autodesk.Revit.UI
             return ActiveUIDocument;
         }
 
+        /// <summary>The commands posted, which Revit runs once the add-in's API context is over; the runner takes them.</summary>
+        public Queue<RevitCommandId> Posted { get; } = new Queue<RevitCommandId>();
+
+        public void PostCommand(RevitCommandId commandId) => Posted.Enqueue(commandId);
+
         /// <summary>One idle moment: raised external events run first, then the Idling handlers.
         /// True when a handler asked to be called again without delay.</summary>
         public bool Idle()
@@ -208,6 +213,18 @@ namespace Autodesk.Revit.UI
 
         public IList<XYZ> GetZoomCorners() =>
             _app.Zoomed(ViewId) is { } z ? new List<XYZ> { z.Min, z.Max } : new List<XYZ> { XYZ.Zero, new XYZ(1, 1, 0) };
+    }
+
+    public enum PostableCommand { ExitRevit }
+
+    /// <summary>A Revit command an add-in can post.</summary>
+    public sealed class RevitCommandId
+    {
+        private RevitCommandId(PostableCommand command) { Command = command; }
+
+        public PostableCommand Command { get; }
+
+        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId(command);
     }
 
     public sealed class DockablePaneId

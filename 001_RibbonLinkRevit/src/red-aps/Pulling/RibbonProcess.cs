@@ -18,11 +18,15 @@ internal static class RibbonProcess
     public static string InstallFile => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ribbon", "ribbon.json");
 
+    /// <summary>The ribbon.exe a script names (its "ribbon"), used instead of the one ribbon.json names.</summary>
+    public static string? ScriptExe { get; set; }
+
     /// <summary>The install, or null with why in <paramref name="problem"/>.</summary>
     public static RibbonInstall? Find(out string problem)
     {
         problem = string.Empty;
-        var install = File.Exists(InstallFile) ? RibbonInstall.Parse(File.ReadAllText(InstallFile)) : null;
+        var install = ScriptExe != null ? new RibbonInstall(ScriptExe, string.Empty)
+            : File.Exists(InstallFile) ? RibbonInstall.Parse(File.ReadAllText(InstallFile)) : null;
         if (install == null)
             problem = L.F("Red Ribbon is not installed: {file} is missing or unreadable.", ("file", InstallFile));
         else if (!File.Exists(install.Exe))
