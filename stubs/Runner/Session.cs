@@ -17,6 +17,7 @@
 //   undo                         undo the last transaction
 //   redraw                       redraw the active view; print what the DirectContext3D servers drew
 //   exit                         OnShutdown, save the open models, quit
+// An add-in that posts Exit Revit (PostCommand) ends the session the same way, at the next idle.
 using System.Collections.Concurrent;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
@@ -55,6 +56,12 @@ public sealed class Session
         while (true)
         {
             _app.Idle();
+            if (_app.Posted.TryDequeue(out var posted) && posted.Command == PostableCommand.ExitRevit)
+            {
+                Console.WriteLine("> exit (posted by the add-in)");
+                Exit();
+                return;
+            }
             if (!lines.TryTake(out var line, 50))
             {
                 if (lines.IsCompleted) line = "exit";

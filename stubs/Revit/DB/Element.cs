@@ -99,11 +99,12 @@ namespace Autodesk.Revit.DB
     /// <summary>Moving elements, as the Move tool does.</summary>
     public static class ElementTransformUtils
     {
-        public static void MoveElement(Document doc, ElementId id, XYZ translation)
+        public static void MoveElement(Document doc, ElementId id, XYZ translation) => MoveElements(doc, new[] { id }, translation);
+
+        public static void MoveElements(Document doc, ICollection<ElementId> ids, XYZ translation)
         {
-            var element = doc.GetElement(id) ?? throw new Exceptions.ArgumentException("The element does not exist: " + id);
             doc.Modifying();
-            element.Move(translation);
+            foreach (var id in ids) (doc.GetElement(id) ?? throw new Exceptions.ArgumentException("The element does not exist: " + id)).Move(translation);
         }
     }
 
