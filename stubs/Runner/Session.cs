@@ -115,7 +115,10 @@ public sealed class Session
 
     private bool Command(string name)
     {
-        var type = _assembly.GetTypes().SingleOrDefault(t => t.Name == name || t.FullName == name)
+        Type[] types;
+        try { types = _assembly.GetTypes(); }
+        catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types.OfType<Type>().ToArray(); } // the add-in's WPF windows don't load here
+        var type = types.SingleOrDefault(t => t.Name == name || t.FullName == name)
                    ?? throw new ArgumentException("no command " + name);
         string message = null;
         var result = ((IExternalCommand)Activator.CreateInstance(type)).Execute(new ExternalCommandData(_app), ref message, new ElementSet());

@@ -12,7 +12,7 @@ namespace RibbonLink.Tests;
 /// </summary>
 public sealed class AddIn : IDisposable
 {
-    public const string Pipe = "ribbon-link-tests";
+    public static readonly string Pipe = "ribbon-link-tests-" + Environment.ProcessId;
     private readonly NamedPipeServerStream _pipe = new(Pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
     private readonly BlockingCollection<JObject> _heard = new();
     private StreamWriter _writer;
@@ -24,6 +24,9 @@ public sealed class AddIn : IDisposable
         Environment.SetEnvironmentVariable("RIBBON_LINK_PIPE", Pipe);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        // Red Ribbon's batch commands: the stand-in built beside the tests, found where its installer says.
+        Directory.CreateDirectory(Path.Combine(Root, "data", "Ribbon"));
+        File.WriteAllText(Path.Combine(Root, "data", "Ribbon", "ribbon.json"), new JObject { ["exe"] = Path.Combine(AppContext.BaseDirectory, "ribbon") }.ToString());
         _ = Task.Run(Serve);
         Session = new Session(Path.Combine(AppContext.BaseDirectory, "RibbonLink.addin"));
         Until(() => _writer != null);

@@ -32,17 +32,7 @@ internal static class LinkPdfFlow
             return;
         }
 
-        if (pdf == null)
-        {
-            var dialog = new OpenFileDialog
-            {
-                Title = L.T("Link a PDF to this model's sheets"),
-                Filter = L.T("PDF files (*.pdf)") + "|*.pdf",
-                CheckFileExists = true,
-            };
-            if (dialog.ShowDialog() != true) return;
-            pdf = dialog.FileName;
-        }
+        if (pdf == null && (pdf = PickPdf()) == null) return;
 
         var chosen = pdf;
         var outcome = Link(uiapp, model, chosen,
@@ -50,6 +40,19 @@ internal static class LinkPdfFlow
 
         if (outcome.Text.Length > 0)
             TaskDialog.Show("Red Ribbon", outcome.Text);
+    }
+
+    // The file dialog is WPF's, kept in a method of its own so the flow before it runs without WPF loaded.
+    private static string? PickPdf()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = L.T("Link a PDF to this model's sheets"),
+            Filter = L.T("PDF files (*.pdf)") + "|*.pdf",
+            CheckFileExists = true,
+        };
+        if (dialog.ShowDialog() != true) return null;
+        return dialog.FileName;
     }
 
     /// <summary>
