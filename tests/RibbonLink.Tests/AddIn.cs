@@ -26,6 +26,9 @@ public sealed class AddIn : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         // The user's folders exist on Windows; here .NET names none (ReviewStore.Path, UserSettings) until they do.
         foreach (var folder in new[] { "data", "config" }) Directory.CreateDirectory(Path.Combine(Root, folder));
+        // Red Ribbon's batch commands: the stand-in built beside the tests, found where its installer says.
+        Directory.CreateDirectory(Path.Combine(Root, "data", "Ribbon"));
+        File.WriteAllText(Path.Combine(Root, "data", "Ribbon", "ribbon.json"), new JObject { ["exe"] = Path.Combine(AppContext.BaseDirectory, "ribbon") }.ToString());
         _ = Task.Run(Serve);
         Session = new Session(Path.Combine(AppContext.BaseDirectory, "RibbonLink.addin"));
         Until(() => _writer != null);
