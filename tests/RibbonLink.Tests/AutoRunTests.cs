@@ -61,9 +61,7 @@ public class AutoRunTests(AddIn addIn)
     [Fact]
     public void PullsAndLinksWithTheRibbonTheScriptNames()
     {
-        var install = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/RedRibbon/bin"), "ribbon.json",
-            SearchOption.AllDirectories).First();
-        var ribbon = (string)JObject.Parse(File.ReadAllText(install))["exe"];
+        var ribbon = Path.Combine(AppContext.BaseDirectory, "ribbon");
         var folder = Run("auto-ribbon", "['publish:A101,A102','pull','link_pdf:plans.pdf:by_number']", ribbon, output =>
         {
             var doc = addIn.Session.Active;

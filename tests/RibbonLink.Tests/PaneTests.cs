@@ -63,7 +63,6 @@ public class PaneTests(AddIn addIn)
     [Fact]
     public void AStatusAndAReplyWaitInTheSavedQueueUntilThePullWritesThemIntoThePdf()
     {
-        InstallRibbon();
         addIn.Open("pane-queue", LinkTests.Model("link-queue"));
         addIn.Session.Do("select A101");
         addIn.Session.Do("command PublishSheetsCommand");
@@ -105,16 +104,6 @@ public class PaneTests(AddIn addIn)
         Assert.False(ReviewStore.Queue.HasPending("s1-" + link, "t"));
         PaneHost.Refresh(App);
         Assert.All(PaneHost.Current.Rows, r => Assert.Equal(("None", 0), (r.Status, r.Replies)));
-    }
-
-    /// <summary>Red Ribbon's batch program where the add-in looks for it.</summary>
-    void InstallRibbon()
-    {
-        var bin = new DirectoryInfo(AppContext.BaseDirectory);
-        var repo = bin.Parent.Parent.Parent.Parent.Parent.FullName;
-        Directory.CreateDirectory(Path.Combine(addIn.Root, "data", "Ribbon"));
-        File.Copy(Path.Combine(repo, "stubs", "RedRibbon", "bin", bin.Parent.Name, "net10.0", "ribbon.json"),
-            Path.Combine(addIn.Root, "data", "Ribbon", "ribbon.json"), true);
     }
 
     /// <summary>Red Ribbon's user draws a square with each name on the PDF's first page.</summary>

@@ -126,11 +126,6 @@ public class ViewsTests(AddIn addIn)
     {
         addIn.Open("measure", WatchTests.Model("measure"));
         var doc = addIn.Session.Active;
-        var install = Path.Combine(addIn.Root, "data", "Ribbon", "ribbon.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(install));
-        var repo = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(repo.FullName, "RibbonLink.slnx"))) repo = repo.Parent;
-        File.Copy(Directory.GetFiles(Path.Combine(repo.FullName, "stubs", "RedRibbon", "bin"), "ribbon.json", SearchOption.AllDirectories)[0], install, true);
         var elements = new FilteredElementCollector(doc).GetElementCount();
 
         AutoMode.Active = true;  // the result window is WPF: a scripted run ends just before it
