@@ -1,5 +1,5 @@
-// Stand-in for the Design Automation engine: unpacks the app bundle, loads the class its add-in
-// manifest names as an IExternalDBApplication, and raises the ready event in the work folder.
+// Stand-in for the Design Automation engine: unpacks the app bundle, loads the class named by the add-in
+// manifest that PackageContents.xml points to, as an IExternalDBApplication, and raises the ready event in the work folder.
 using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.Loader;
@@ -24,7 +24,10 @@ public static class Engine
     {
         var contents = Path.Combine(Path.GetTempPath(), "RevitRunner", Path.GetFileNameWithoutExtension(bundle) + "-" + Guid.NewGuid().ToString("N"));
         ZipFile.ExtractToDirectory(bundle, contents);
-        var manifest = Directory.GetFiles(contents, "*.addin", SearchOption.AllDirectories).Single();
+        // The engine follows PackageContents.xml's ModuleName to the add-in's manifest.
+        var package = Directory.GetFiles(contents, "PackageContents.xml", SearchOption.AllDirectories).Single();
+        var module = (string)XDocument.Load(package).Descendants("ComponentEntry").Single().Attribute("ModuleName");
+        var manifest = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(package), module));
         var addIn = XDocument.Load(manifest).Root.Element("AddIn");
         var assembly = Load(Path.Combine(Path.GetDirectoryName(manifest), (string)addIn.Element("Assembly")));
         var app = (IExternalDBApplication)Activator.CreateInstance(assembly.GetType((string)addIn.Element("FullClassName"), true));

@@ -113,11 +113,17 @@ public class WorkItemTests : IDisposable
     public void DeletesMarksGoneFromTheInputOnceEveryLineIsRead()
     {
         Model(true, "sheet-1");
+        // A mark of another link on the sheet is not this input's to delete.
+        var model = JObject.Parse(File.ReadAllText(ModelFile));
+        ((JArray)model["elements"]).Add(JObject.Parse("{\"class\":\"DetailLine\",\"id\":50,\"owner_view\":10,\"curve\":{\"line\":[[0.2,0.5,0],[1.2,0.8,0]]},\"entities\":" +
+            "{\"3cffaa1e-6d4f-48e7-a5cf-4a0bbc25be29\":{\"Nm\":\"m-old\",\"Link\":\"link-old\",\"Sheet\":\"sheet-1\",\"Rev\":\"1\",\"Part\":0,\"Edited\":false,\"Meta\":\"\"}}}"));
+        File.WriteAllText(ModelFile, model.ToString());
         Inputs(Upsert("link-1", "sheet-1", Line, Text));
         Run();
         Inputs(Upsert("link-1", "sheet-1", Line));
         var report = Run();
         Assert.Equal((1, 1), (report.Deleted, report.Unchanged));
+        Assert.Contains("m-old", File.ReadAllText(ModelFile));
     }
 
     [Theory]
@@ -150,15 +156,12 @@ public class WorkItemTests : IDisposable
     }
 
     [Fact]
-    public void TheBundleNamesTheAppTheEngineLoads()
+    public void TheEngineRunsTheWorkItemThroughTheBundle()
     {
+        Model(true, "sheet-1");
+        Inputs(Upsert("link-1", "sheet-1", Line));
         var zip = RevitRunner.Engine.Bundle(typeof(DaApplication).Assembly.Location, _root);
-        using var archive = ZipFile.OpenRead(zip);
-        Assert.Contains(archive.Entries, e => e.FullName == "RibbonLinkDA.bundle/Contents/RibbonLink.Core.dll");
-        using var manifest = archive.Entries.Single(e => e.Name == DaBundle.AddinName).Open();
-        var addIn = XDocument.Load(manifest).Root.Element("AddIn");
-        var type = typeof(DaApplication).Assembly.GetType((string)addIn.Element("FullClassName"));
-        Assert.True(typeof(IExternalDBApplication).IsAssignableFrom(type));
-        Assert.Equal(DaBundle.DllName, (string)addIn.Element("Assembly"));
+        Assert.True(RevitRunner.Engine.RunWorkItem(zip, Work, Path.GetDirectoryName(ModelFile)));
+        Assert.Equal(1, DaReport.Parse(File.ReadAllText(Path.Combine(Work, DaFiles.ReportFile))).Applied);
     }
 }

@@ -82,7 +82,7 @@ namespace RibbonLink.Core.DesignAutomation
                 w.WriteStartElement("ComponentEntry");
                 w.WriteAttributeString("AppName", Id);
                 w.WriteAttributeString("Version", version);
-                w.WriteAttributeString("ModuleName", $"./{ContentsFolder}/{DllName}");
+                w.WriteAttributeString("ModuleName", $"./{ContentsFolder}/{AddinName}");
                 w.WriteAttributeString("AppDescription", description);
                 w.WriteAttributeString("LoadOnCommandInvocation", "False");
                 w.WriteAttributeString("LoadOnRevitStartup", "True");

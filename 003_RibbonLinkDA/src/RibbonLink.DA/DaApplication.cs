@@ -91,8 +91,14 @@ namespace RibbonLink.DA
             foreach (ViewSheet sheet in new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)))
                 sheets[sheet.UniqueId] = sheet;
 
+            // The planner sees only the marks of the link being applied; another link's marks stay.
+            var applying = record?.Link ?? inputs.Marks.Sheets.FirstOrDefault()?.Link;
             var plan = DaPlanner.Plan(inputs.Marks, record?.Link, uid =>
-                sheets.TryGetValue(uid, out var sheet) ? MarkStore.Table(doc, sheet).Marks : null);
+                sheets.TryGetValue(uid, out var sheet)
+                    ? MarkStore.Table(doc, sheet).Marks.Values
+                        .Where(m => string.Equals(m.Link, applying, StringComparison.OrdinalIgnoreCase))
+                        .ToDictionary(m => m.Nm, StringComparer.Ordinal)
+                    : null);
             foreach (var problem in plan.Problems) report.AddError(problem);
             report.Failed += plan.Refused + inputs.Marks.BadLines;
             if (plan.Link == null) return;
