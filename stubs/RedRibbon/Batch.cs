@@ -113,9 +113,13 @@ public static class Batch
     {
         var doc = PdfFile.Open(pdf);
         var manifest = args["--manifest"];
-        var placements = manifest != null
-            ? PdfFile.Placements(Program.Parse(File.ReadAllText(manifest)), doc.PageCount)
-            : Enumerable.Range(0, doc.PageCount).Select(i => PdfFile.LinkOf(doc, i)).OfType<Placement>().ToList();
+        // The pages linked in the PDF; a manifest places more, and its placement wins for a page it names.
+        var placements = Enumerable.Range(0, doc.PageCount).Select(i => PdfFile.LinkOf(doc, i)).OfType<Placement>().ToList();
+        if (manifest != null)
+        {
+            var named = PdfFile.Placements(Program.Parse(File.ReadAllText(manifest)), doc.PageCount);
+            placements = named.Concat(placements.Where(l => named.All(p => p.Page != l.Page))).ToList();
+        }
         var set = args["--markups"];
         var annots = set != null ? PdfFile.Annotations(PdfFile.Open(set), true) : PdfFile.Annotations(doc, false);
 

@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using PdfSharp.Pdf;
 using RedRibbon;
 using RibbonLink.Apply;
+using RibbonLink.Core.Linking;
 using RibbonLink.Core.Protocol;
 using RibbonLink.Linking;
 using RibbonLink.Pulling;
@@ -130,7 +131,9 @@ public class PullTests : IDisposable
         var pdf = (string)publish["pdf"];
         Assert.Equal(2, PdfFile.Open(pdf).PageCount);
         Assert.True(File.Exists(Path.ChangeExtension(pdf, ".ribbon-publish.json")));
-        Assert.Equal(pdf, MarkStore.Record(addIn.Session.Active).Log.Records.Single().Pdf);
+        var record = MarkStore.Record(addIn.Session.Active).Log.Records.Single();
+        Assert.Equal((pdf, PdfId.Read(pdf)), (record.Pdf, record.Id));
+        Assert.NotNull(record.Id);
     }
 
     [Fact]
@@ -138,13 +141,14 @@ public class PullTests : IDisposable
     {
         addIn.Open("linkpdf", LinkTests.Model("lp-job"));
         var doc = addIn.Session.Active;
-        var pdf = Pdf(Path.Combine(addIn.Root, "lp", "Issued.pdf"), ["A102 - Level 2", "A101 - Level 1"], (0, "lp-a", 200), (1, "lp-b", 900));
+        // A101's page matches by number only: it is left unlinked and placed by the pull.
+        var pdf = Pdf(Path.Combine(addIn.Root, "lp", "Issued.pdf"), ["A102 - Level 2", "A101 - Ground"], (0, "lp-a", 200), (1, "lp-b", 900));
 
         Assert.Contains("is not there", LinkPdfFlow.Run(UIApplication.Current, pdf + ".gone", _ => true).Text);
         var outcome = LinkPdfFlow.Run(UIApplication.Current, pdf, table => table.Rows.Count == 2);
         Assert.True(outcome.Recorded);
-        Assert.Equal(2, outcome.Linked);
-        Assert.Equal(new[] { "s2-lp-job", "s1-lp-job" }, Enumerable.Range(0, 2).Select(i => PdfFile.LinkOf(PdfFile.Open(pdf), i).Sheet));
+        Assert.Equal(1, outcome.Linked);
+        Assert.Equal(new[] { "s2-lp-job", null }, Enumerable.Range(0, 2).Select(i => PdfFile.LinkOf(PdfFile.Open(pdf), i)?.Sheet));
         Assert.Equal(pdf, MarkStore.Record(doc).Log.Records.Single().Pdf);
         addIn.Until(() => On(doc, "s2-lp-job").SequenceEqual(["lp-a"]) && On(doc, "s1-lp-job").SequenceEqual(["lp-b"]));
     }

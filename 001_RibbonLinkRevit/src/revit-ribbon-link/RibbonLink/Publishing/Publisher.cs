@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using RibbonLink.Apply;
 using RibbonLink.Core.Geometry;
+using RibbonLink.Core.Linking;
 using RibbonLink.Core.Localization;
 using RibbonLink.Core.Protocol;
 using RibbonLink.Core.Publishing;
@@ -44,7 +45,7 @@ internal static class Publisher
         var publish = PublishBuilder.Build(info.Home, link, pdf, SheetExporter.Describe(doc, ordered), doc.Title,
             note => Log.Write("publish: " + note));
         File.WriteAllText(PublishFiles.ManifestPath(pdf), PublishFiles.Manifest(publish), new System.Text.UTF8Encoding(false));
-        if (logged) Record(doc, info, PublishRecord.From(publish, now));
+        if (logged) Record(doc, info, PublishRecord.From(publish, now, PdfId.Read(pdf)));
         return new PublishResult(publish, pdf);
     }
 
