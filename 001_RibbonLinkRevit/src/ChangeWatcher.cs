@@ -232,7 +232,7 @@ namespace RibbonLink.Watching
                 Log.Write("changed " + before.Nm + " not sent: not connected");
             if (state == null) return;
 
-            if (change.Deleted) { state.Marks.Remove(before.Sheet, before.Nm); return; }
+            if (change.Deleted) { state.Marks.Remove(before.Sheet, before.Nm); Host.RaiseWatch(); return; }
             MarkTable table = state.Marks.Table(before.Sheet);
             if (table == null || !table.TryGet(before.Nm, out MarkEntry entry)) return;
             entry.Edited = true;

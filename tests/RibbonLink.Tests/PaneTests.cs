@@ -34,8 +34,9 @@ public class PaneTests(AddIn addIn)
         Assert.Equal(("Accepted", "1", SyncKind.Synced), (pane.Rows[1].StatusText, pane.Rows[1].RepliesText, pane.Rows[1].Sync));
 
         addIn.Session.Do("view A102");
-        PaneHost.Refresh(App);
         Assert.Equal(("A102 - Level 2", "No markups on this sheet."), (PaneHost.Current.Header, PaneHost.Current.Message));
+        addIn.Session.Do("view Plan");
+        Assert.Equal("Open a sheet to see its markups.", PaneHost.Current.Message);
     }
 
     [Fact]

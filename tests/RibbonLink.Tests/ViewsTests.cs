@@ -78,6 +78,15 @@ public class ViewsTests(AddIn addIn)
         var counts = OverlayCounts.Snapshot();
         Assert.Equal((1, 1), (counts["ThreeD"].Flushed, counts["ThreeD"].Buffers));
         Assert.Equal(0, counts["FloorPlan"].CanExecuteTrue);
+
+        // The overlay follows Red Ribbon's upserts and deletes, and comes back when the model opens again.
+        WatchTests.Upsert(addIn, "views-3d", "s1", LinkTests.Mark("d", WatchTests.Line(1.1, 0.7)));
+        addIn.Until(() => Overlay3D.Inspect(doc).Lines == 2);
+        addIn.Send("{\"type\":\"delete\",\"batch\":9,\"link\":\"views-3d\",\"sheet\":\"s1-views-3d\",\"nms\":[\"d\"]}");
+        addIn.Until(() => Overlay3D.Inspect(doc).Lines == 1);
+        doc.Close(true);
+        addIn.Session.Do("open " + doc.PathName);
+        addIn.Until(() => Overlay3D.Inspect(addIn.Session.Active).Lines == 1);
     }
 
     [Fact]
@@ -107,9 +116,9 @@ public class ViewsTests(AddIn addIn)
     }
 
     [Theory]
-    [InlineData("Yes", Result.Succeeded, 0)]
-    [InlineData("No", Result.Cancelled, 6)]
-    public void RemoveMarkupsTakesTheMarksAndTheirCopiesOffTheChosenSheets(string answer, Result result, int left)
+    [InlineData("Yes", Result.Succeeded, 0, 0)]
+    [InlineData("No", Result.Cancelled, 6, 3)]
+    public void RemoveMarkupsTakesTheMarksAndTheirCopiesOffTheChosenSheets(string answer, Result result, int left, int rows)
     {
         var doc = WatchTests.Marked(addIn, "remove-" + answer);
         Click(new ViewsCommand(), "CommandLink2");
@@ -119,6 +128,7 @@ public class ViewsTests(AddIn addIn)
         addIn.Session.Do("select A101 A102");
         Assert.Equal(result, Click(new RemoveCommand(), answer));
         Assert.Equal(left, sheets.Sum(s => MarkupFinder.TaggedOnSheet(doc, s).Count) + In(doc, "Plan"));
+        addIn.Until(() => Markups.PaneHost.Current.Rows.Count == rows);  // A101's rows
     }
 
     [Fact]

@@ -61,6 +61,7 @@ public class WatchTests(AddIn addIn)
 
         addIn.Session.Do($"delete {Id(doc, "s1-watch-edit", "out")}");
         Assert.True((bool)addIn.Heard("changed", c => Of(c, "out"))["deleted"]);
+        addIn.Until(() => Markups.PaneHost.Current.Rows.Select(r => r.Nm).SequenceEqual(["a", "b"]));
 
         addIn.Session.Do("save");
         Assert.Equal("s1-watch-edit", (string)addIn.Heard("sheet_changed", c => (string)c["link"] == "watch-edit")["sheet"]);

@@ -51,9 +51,10 @@ internal static class MarkupRemover
         }
         finally
         {
-            // The cached tables and the 3D overlays are brought up to date whether or not the removal went through.
+            // The cached tables, the 3D overlays and the pane are brought up to date whether or not the removal went through.
             MarkStore.InvalidateTables(doc);
             Overlay3D.Refresh(doc);
+            Host.RaiseWatch();
         }
 
         return report;

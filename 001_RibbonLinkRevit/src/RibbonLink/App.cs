@@ -36,6 +36,7 @@ public sealed class App : IExternalApplication
         ui.ControlledApplication.DocumentClosing += OnClosing;
         ui.ControlledApplication.DocumentSaved += OnSaved;
         ui.Idling += OnIdling;
+        ui.ViewActivated += OnViewActivated;
         AutoRun.Start(ui, Environment.GetEnvironmentVariable(AutoRun.ScriptVariable));
         Log.Write("started");
         return Result.Succeeded;
@@ -47,6 +48,7 @@ public sealed class App : IExternalApplication
         ui.ControlledApplication.DocumentClosing -= OnClosing;
         ui.ControlledApplication.DocumentSaved -= OnSaved;
         ui.Idling -= OnIdling;
+        ui.ViewActivated -= OnViewActivated;
         AutoRun.Stop();
         PullService.Stop();
         MeasureFinish.Detach();
@@ -75,6 +77,7 @@ public sealed class App : IExternalApplication
     {
         if (sender is Autodesk.Revit.ApplicationServices.Application app) Host.RefreshModels(app);
         if (ModelReader.IsProject(e.Document)) PullService.Request(MarkStore.KeyOf(e.Document), PullReason.Opened);
+        Overlay3D.Refresh(e.Document);
     }
 
     private static void OnClosing(object? sender, DocumentClosingEventArgs e)
@@ -86,6 +89,12 @@ public sealed class App : IExternalApplication
 
     /// <summary>Once the model is saved, the sheets that changed are told to Red Ribbon to read again.</summary>
     private static void OnSaved(object? sender, DocumentSavedEventArgs e) => SheetChanges.Flush(e.Document);
+
+    /// <summary>The pane shows the view that is active now.</summary>
+    private static void OnViewActivated(object? sender, ViewActivatedEventArgs e)
+    {
+        if (sender is UIApplication app) PaneHost.Refresh(app);
+    }
 
     private static void OnIdling(object? sender, IdlingEventArgs e)
     {

@@ -17,7 +17,7 @@ namespace RibbonLink.Apply
     /// Draws and deletes markup. Everything it needs lives in MarkStore, and
     /// every mutation keeps the cached table in step.
     /// </summary>
-    internal sealed class MarkApplier
+    internal sealed partial class MarkApplier
     {
         private readonly Target _target;
         private Styles? _styles;
@@ -117,9 +117,10 @@ namespace RibbonLink.Apply
         }
 
         /// <summary>
-        /// Repaint the overlay. No-op here.
+        /// Repaint the overlay. The add-in's part marks its 3D overlay for
+        /// rebuilding; the DA app has no overlay, so the call goes.
         /// </summary>
-        private void RefreshOverlay() { }
+        partial void RefreshOverlay();
 
         // --- state, kept where it is shared ---------------------------------
 

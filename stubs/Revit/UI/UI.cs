@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (Autodesk.Revit.UI): the user interface an add-in sees (its start,
 // ribbon panels and buttons, commands, external events, the active document and view, selection,
-// zoom, task dialogs shown as text, posted commands) and the Idling event. The runner plays the user's part.
+// zoom, task dialogs shown as text, posted commands) and the Idling and ViewActivated events. The runner plays the user's part.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Events;
@@ -84,6 +84,7 @@ namespace Autodesk.Revit.UI
     {
         internal static readonly List<RibbonPanel> Panels = new List<RibbonPanel>();
         internal static EventHandler<IdlingEventArgs> IdlingHandlers;
+        internal static EventHandler<ViewActivatedEventArgs> ViewActivatedHandlers;
 
         internal UIControlledApplication() { }
 
@@ -94,6 +95,12 @@ namespace Autodesk.Revit.UI
         {
             add => IdlingHandlers += value;
             remove => IdlingHandlers -= value;
+        }
+
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated
+        {
+            add => ViewActivatedHandlers += value;
+            remove => ViewActivatedHandlers -= value;
         }
 
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing
@@ -171,7 +178,13 @@ namespace Autodesk.Revit.UI
             _views.TryGetValue(doc, out var v) && v.IsValidObject ? v : doc.Elements<ViewSheet>().FirstOrDefault() as View
                 ?? doc.Elements<View>().FirstOrDefault();
 
-        internal void Activate(Document doc, View view) { _active = doc; _views[doc] = view; }
+        /// <summary>Makes a view active; ViewActivated is raised when that changes the active view.</summary>
+        internal void Activate(Document doc, View view)
+        {
+            var previous = ActiveUIDocument?.ActiveView;
+            _active = doc; _views[doc] = view;
+            if (view != previous) ViewActivatedHandlers?.Invoke(this, new ViewActivatedEventArgs());
+        }
         internal ICollection<ElementId> Selected(Document doc) => _selection.TryGetValue(doc, out var s) ? s : new List<ElementId>();
         internal void Select(Document doc, ICollection<ElementId> ids) => _selection[doc] = ids.ToList();
         internal void Zoom(ElementId view, XYZ min, XYZ max) => _zoom[view] = (min, max);
@@ -357,6 +370,11 @@ namespace Autodesk.Revit.UI.Events
     {
         internal bool RaiseWithoutDelay { get; private set; }
         public void SetRaiseWithoutDelay() => RaiseWithoutDelay = true;
+    }
+
+    public class ViewActivatedEventArgs : EventArgs
+    {
+        internal ViewActivatedEventArgs() { }
     }
 
     public class DialogBoxShowingEventArgs : EventArgs
