@@ -34,17 +34,17 @@ public class AutoRunTests(AddIn addIn)
     [Fact]
     public void RunsAScriptFromTheFirstModelOpenedToExit()
     {
-        var folder = Run("auto-run", "['publish:A101','bogus','views:views','draw_text','hide','unhide','delete_one','undo','save'," +
-                                     "'make_local','wait_file:go:0.1','done','exit']");
+        var folder = Run("auto-run", "['publish:A101','bogus','wait:0','views:views','draw_text','hide','unhide','delete_one','undo','save'," +
+                                     "'worksharing','make_central','make_local','export_images','portrait_sheet','wait_file:go:0.1','done','exit']");
 
         var steps = Steps(folder);
-        Assert.Equal(new[] { "bogus", "start", "publish:A101", "views:views", "draw_text", "hide", "unhide", "delete_one", "undo", "save",
-            "make_local", "wait_file:go:0.1", "done", "exit" }, steps.Select(s => s[1]));
-        Assert.Equal(new[] { "bogus", "make_local", "wait_file:go:0.1" }, steps.Where(s => s[2] != "ok").Select(s => s[1]));
-        Assert.StartsWith("failed: not carried out:", steps.Single(s => s[1] == "make_local")[2]);
+        Assert.Equal(new[] { "bogus", "start", "publish:A101", "wait:0", "views:views", "draw_text", "hide", "unhide", "delete_one", "undo", "save",
+            "worksharing", "make_central", "make_local", "export_images", "portrait_sheet", "wait_file:go:0.1", "done", "exit" }, steps.Select(s => s[1]));
+        Assert.Equal(new[] { "bogus", "wait_file:go:0.1" }, steps.Where(s => s[2] != "ok").Select(s => s[1]));
 
         var results = Results(folder).ToDictionary(r => (string)r["kind"]);
-        Assert.Equal(12, results.Count);
+        Assert.Equal(17, results.Count);
+        Assert.Null(results["wait"]["pdf"]);
         Assert.True(File.Exists((string)results["publish"]["pdf"]));
         Assert.True((bool)results["views"]["written"]);
         var nm = (string)results["draw_text"]["nm"];
@@ -54,6 +54,16 @@ public class AutoRunTests(AddIn addIn)
         Assert.Equal(nm, (string)results["delete_one"]["nm"]);
         Assert.Equal(("Delete", nm), ((string)results["undo"]["undone"].Single(), (string)results["undo"]["back"].Single()));
         Assert.Equal((true, false), ((bool)results["save"]["dirtyBefore"], (bool)results["save"]["dirtyAfter"]));
+        Assert.Equal((true, null), ((bool)results["worksharing"]["workshared"], (string)results["worksharing"]["skipped"]));
+        var central = (string)results["make_central"]["central"];
+        Assert.Equal((Path.Combine(folder, "T-link-auto-run central.json"), false), (central, (bool)results["make_central"]["already"]));
+        Assert.Equal(("Local", central), ((string)results["make_local"]["modelKind"], (string)results["make_local"]["central"]));
+        Assert.Equal(addIn.Session.Active.PathName, (string)results["make_local"]["local"]);
+        Assert.Equal(new[] { "A101", "A102", "Plan" }, ((JObject)results["export_images"]["images"]).Properties().Select(p => p.Name).Order());
+        Assert.All(((JObject)results["export_images"]["images"]).Properties(), p => Assert.True(File.Exists((string)p.Value)));
+        var portrait = JObject.Parse(File.ReadAllText(Path.Combine(folder, "portrait.json")));
+        Assert.Equal(("RV-P1", "8.5 x 11", 4), ((string)portrait["number"], (string)results["portrait_sheet"]["inches"], (int)portrait["cleared"]["removed"]));
+        Assert.True(File.Exists((string)portrait["rfa"]));
         Assert.True(File.Exists(Path.Combine(folder, "done.txt")));
         Assert.Equal(PostableCommand.ExitRevit, UIApplication.Current.Posted.Dequeue().Command);
     }

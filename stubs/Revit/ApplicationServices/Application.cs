@@ -1,5 +1,6 @@
 // Stand-in for the Revit API (Autodesk.Revit.ApplicationServices): the session's application, which
-// opens model files (a cloud model from the folder the runner names) and raises the document events.
+// opens model files (a cloud model from the folder the runner names), makes family documents from the
+// family templates in "Family Templates" beside the runner, and raises the document events.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 
@@ -62,6 +63,9 @@ namespace Autodesk.Revit.ApplicationServices
         /// what the runner names stands for the cloud.</summary>
         public static string CloudModels { get; set; } = Path.Combine(Environment.CurrentDirectory, "cloud");
 
+        /// <summary>Revit's family template folder: "Family Templates" beside the running program.</summary>
+        public string FamilyTemplatePath => Path.Combine(AppContext.BaseDirectory, "Family Templates");
+
         public DocumentSet Documents => new DocumentSet(_documents.Where(d => d.IsValidObject));
 
         public Document OpenDocumentFile(string path)
@@ -82,6 +86,16 @@ namespace Autodesk.Revit.ApplicationServices
             if (!File.Exists(file))
                 throw new Exceptions.InvalidOperationException($"The cloud model {path.GetModelGUID():D} of project {path.GetProjectGUID():D} cannot be found.");
             return OpenDocumentFile(file);
+        }
+
+        /// <summary>A new, unsaved family document: the template file's model, as a family template holds it.</summary>
+        public Document NewFamilyDocument(string templateFileName)
+        {
+            if (!File.Exists(templateFileName)) throw new Exceptions.ArgumentException("The family template does not exist: " + templateFileName);
+            var doc = Document.Load(this, Path.GetFullPath(templateFileName));
+            doc.File = null;
+            _documents.Add(doc);
+            return doc;
         }
 
         internal void Saved(Document doc) => DocumentSavedHandlers?.Invoke(this, new DocumentSavedEventArgs(doc));

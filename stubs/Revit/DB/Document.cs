@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB.Document): a plain in-memory model of elements,
 // loaded from and saved to a JSON file, with transactions that roll back, DocumentChanged on
-// commit, and undo of committed transactions.
+// commit, and undo of committed transactions; worksharing turned on, saving as, loading a family
+// from a family file, and image export.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB.Events;
 using Newtonsoft.Json;
@@ -25,13 +26,13 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>The model file this document is loaded from and saved to.</summary>
-        internal string File { get; }
+        internal string File { get; set; }
 
         public Application Application { get; }
         public string Title => (string)_info["title"] ?? System.IO.Path.GetFileNameWithoutExtension(File);
         public string PathName => (string)_info["path"] ?? File;
         public bool IsLinked => false;
-        public bool IsFamilyDocument => false;
+        public bool IsFamilyDocument => (bool?)_info["family"] ?? false;
         public bool IsReadOnly => (bool?)_info["read_only"] ?? false;
         public bool IsModelInCloud => _info["cloud"] is JObject;
         public bool IsWorkshared => (bool?)_info["workshared"] ?? IsModelInCloud;
@@ -55,6 +56,7 @@ namespace Autodesk.Revit.DB
         public ProjectInfo ProjectInformation => Elements<ProjectInfo>().FirstOrDefault();
         public Settings Settings => new Settings(this);
         public Creation.Document Create => new Creation.Document(this);
+        public Creation.FamilyItemFactory FamilyCreate => new Creation.FamilyItemFactory(this);
 
         public Element GetElement(ElementId id) =>
             id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
@@ -100,6 +102,46 @@ namespace Autodesk.Revit.DB
         }
 
         public void Save(SaveOptions options) => Save();
+
+        /// <summary>Writes the model to another file, which it is from then on; as a central model when asked.</summary>
+        public void SaveAs(string filepath, SaveAsOptions options)
+        {
+            if (_open.Count > 0) throw new Exceptions.InvalidOperationException("A transaction is open.");
+            if (System.IO.File.Exists(filepath) && !options.OverwriteExistingFile)
+                throw new Exceptions.InvalidOperationException("The file already exists: " + filepath);
+            if (options.Worksharing?.SaveAsCentral == true)
+            {
+                if (!IsWorkshared) throw new Exceptions.InvalidOperationException("The model is not workshared.");
+                _info["central"] = filepath;
+            }
+            Write(filepath);
+            File = filepath;
+            IsModified = false;
+        }
+
+        /// <summary>Turns worksharing on; the model has no central until it is saved as one.</summary>
+        public void EnableWorksharing(string worksetNameGridLevel, string worksetName)
+        {
+            if (IsWorkshared || IsFamilyDocument) throw new Exceptions.InvalidOperationException("Worksharing cannot be enabled in this model.");
+            _info["workshared"] = true;
+        }
+
+        /// <summary>Loads a family file: the family, and one type of its name carrying the lines the family draws.</summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            Modifying();
+            var source = Load(Application, filename);
+            var name = System.IO.Path.GetFileNameWithoutExtension(filename);
+            family = Add(new Family(), new JObject { ["name"] = name, ["category"] = source._info["category"] });
+            Add(new FamilySymbol(), new JObject
+            {
+                ["name"] = name, ["family"] = name, ["family_id"] = family.Id.Value, ["category"] = source._info["category"],
+                ["curves"] = Model.Json(source.Elements<CurveElement>().Select(c => c.GeometryCurve)),
+            });
+            return true;
+        }
+
+        public void ExportImage(ImageExportOptions options) => ImageExporter.Export(this, options);
 
         public void SaveCloudModel()
         {
@@ -333,6 +375,19 @@ namespace Autodesk.Revit.DB
 
     public sealed class OpenOptions { }
     public sealed class SaveOptions { }
+
+    public sealed class SaveAsOptions
+    {
+        internal WorksharingSaveAsOptions Worksharing { get; private set; }
+        public bool OverwriteExistingFile { get; set; }
+        public void SetWorksharingOptions(WorksharingSaveAsOptions options) => Worksharing = options;
+    }
+
+    public sealed class WorksharingSaveAsOptions
+    {
+        public bool SaveAsCentral { get; set; }
+    }
+
     public sealed class TransactWithCentralOptions { }
 
     public sealed class SynchronizeWithCentralOptions
@@ -348,6 +403,10 @@ namespace Autodesk.Revit.DB
 
     public static class WorksharingUtils
     {
+        /// <summary>A new local model: a copy of the central's file, which names the central it came from.</summary>
+        public static void CreateNewLocal(ModelPath sourcePath, ModelPath targetPath) =>
+            System.IO.File.Copy(sourcePath.Visible, targetPath.Visible, true);
+
         /// <summary>A model file marks a borrowed element with "borrowed_by": the user who has it.</summary>
         public static CheckoutStatus GetCheckoutStatus(Document doc, ElementId id, out string owner)
         {

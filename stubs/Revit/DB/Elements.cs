@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB): the element classes the add-in and the Design
 // Automation app read and create (views, sheets, viewports, detail curves, text notes, filled
-// regions, revision clouds, images, their types, categories and styles), each over its JSON state.
+// regions, revision clouds, images, title block families and their instances, their types, categories
+// and styles), each over its JSON state.
 using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Revit.DB
@@ -83,6 +84,21 @@ namespace Autodesk.Revit.DB
         public BoundingBoxUV Outline =>
             Data["outline"] is JArray o ? new BoundingBoxUV((double)o[0], (double)o[1], (double)o[2], (double)o[3])
                 : new BoundingBoxUV(0, 0, 3, 2);
+
+        /// <summary>A new sheet, numbered by its id, with an instance of the title block type whose lines set its outline.</summary>
+        public static ViewSheet Create(Document doc, ElementId titleBlockTypeId)
+        {
+            var sheet = doc.Add(new ViewSheet(), new JObject { ["view_type"] = ViewType.DrawingSheet.ToString() });
+            sheet.SheetNumber = sheet.Id.ToString();
+            if (doc.GetElement(titleBlockTypeId) is not FamilySymbol block) return sheet;
+            var placed = doc.Add(new FamilyInstance(), new JObject
+            {
+                ["category"] = (long?)block.Num("category"), ["owner_view"] = sheet.Id.Value, ["type"] = block.Id.Value,
+            });
+            var box = placed.get_BoundingBox(sheet);
+            sheet.Put("outline", new JArray(box.Min.X, box.Min.Y, box.Max.X, box.Max.Y));
+            return sheet;
+        }
 
         public ICollection<ElementId> GetAllViewports() =>
             Doc.Elements<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
@@ -393,6 +409,24 @@ namespace Autodesk.Revit.DB
 
     public class TextNoteType : ElementType { }
 
+    public class Family : Element
+    {
+        public ISet<ElementId> GetFamilySymbolIds() =>
+            new HashSet<ElementId>(Doc.Elements<FamilySymbol>().Where(t => t.IdAt("family_id") == Id).Select(t => t.Id));
+    }
+
+    /// <summary>A family's type; it keeps the lines its family draws.</summary>
+    public class FamilySymbol : ElementType
+    {
+        internal override IEnumerable<XYZ> Points() => Model.Curves(Data["curves"]).SelectMany(c => c.Tessellate());
+    }
+
+    /// <summary>A placed family type, drawing its type's lines where it stands (the origin).</summary>
+    public class FamilyInstance : Element
+    {
+        internal override IEnumerable<XYZ> Points() => (Doc.GetElement(GetTypeId()) as FamilySymbol)?.Points() ?? Enumerable.Empty<XYZ>();
+    }
+
     public class FilledRegionType : ElementType
     {
         public ElementId ForegroundPatternId { get => IdAt("foreground"); set => Put("foreground", value); }
@@ -574,11 +608,11 @@ namespace Autodesk.Revit.Creation
 {
     using Autodesk.Revit.DB;
 
-    public sealed class Document
+    public class ItemFactoryBase
     {
         private readonly DB.Document _doc;
 
-        internal Document(DB.Document doc) { _doc = doc; }
+        internal ItemFactoryBase(DB.Document doc) { _doc = doc; }
 
         public DetailCurve NewDetailCurve(View view, Curve curve)
         {
@@ -590,5 +624,15 @@ namespace Autodesk.Revit.Creation
                 ["curve"] = curve.ToJson(), ["line_style"] = _doc.CategoryOf((long)BuiltInCategory.OST_Lines).Style.Id.Value,
             });
         }
+    }
+
+    public sealed class Document : ItemFactoryBase
+    {
+        internal Document(DB.Document doc) : base(doc) { }
+    }
+
+    public sealed class FamilyItemFactory : ItemFactoryBase
+    {
+        internal FamilyItemFactory(DB.Document doc) : base(doc) { }
     }
 }

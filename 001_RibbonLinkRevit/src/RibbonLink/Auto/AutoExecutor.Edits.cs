@@ -213,16 +213,19 @@ internal sealed partial class AutoExecutor
         return StepResult.Done;
     }
 
-    /// <summary>What the model's worksharing lets the add-in do; a model not yet workshared is not made so here.</summary>
+    /// <summary>Worksharing turned on as Collaborate turns it on, with Revit's own workset names.</summary>
+    private static void Collaborate(Document doc) => doc.EnableWorksharing("Shared Levels and Grids", "Workset1");
+
+    /// <summary>What the model's worksharing lets the add-in do; a model not yet workshared is made so first.</summary>
     private StepResult Worksharing()
     {
         var doc = Doc;
-        var info = ModelReader.Read(doc);
         var workshared = doc.IsWorkshared;
-        _fields = AutoResults.Worksharing(workshared, info.Kind.ToString(), info.Home, Central(doc), Publisher.CannotLink(doc, info),
+        if (!workshared) Collaborate(doc);
+        var info = ModelReader.Read(doc);
+        _fields = AutoResults.Worksharing(doc.IsWorkshared, info.Kind.ToString(), info.Home, Central(doc), Publisher.CannotLink(doc, info),
             Apply.Worksharing.StorageBlocker(doc), workshared ? "already workshared" : null);
-        return workshared ? StepResult.Done
-            : Unavailable("worksharing is turned on by Revit's Collaborate, which the add-in cannot reach here");
+        return StepResult.Done;
     }
 
     private StepResult CloudModel(string[] arg)

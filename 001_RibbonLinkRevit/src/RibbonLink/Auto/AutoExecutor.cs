@@ -58,7 +58,6 @@ internal sealed partial class AutoExecutor : IAutoExecutor
 
     public StepResult Start(AutoStep step)
     {
-        _fields = new JObject();
         _poll = null;
         return step.Kind switch
         {
@@ -97,10 +96,10 @@ internal sealed partial class AutoExecutor : IAutoExecutor
             AutoStepKind.Signal => Signal(step.Arg!),
             AutoStepKind.Done => Signal("done.txt"),
             AutoStepKind.Exit => Exit(),
-            AutoStepKind.PortraitSheet => Unavailable("a title block family is made in Revit's family editor, which the add-in cannot open here"),
-            AutoStepKind.MakeLocal => Unavailable("a new local model is made by Revit's worksharing, which the add-in cannot reach here"),
-            AutoStepKind.MakeCentral => Unavailable("a central model is made by Revit's worksharing, which the add-in cannot reach here"),
-            AutoStepKind.ExportImages => Unavailable("views are exported as images by Revit's image export, which the add-in cannot reach here"),
+            AutoStepKind.PortraitSheet => PortraitSheet(),
+            AutoStepKind.MakeLocal => MakeLocal(),
+            AutoStepKind.MakeCentral => MakeCentral(),
+            AutoStepKind.ExportImages => ExportImages(),
             _ => Unavailable("the add-in has no action for " + AutoResults.KindName(step.Kind)),
         };
     }
@@ -108,8 +107,12 @@ internal sealed partial class AutoExecutor : IAutoExecutor
     public StepResult Poll(AutoStep step, long elapsedMs, bool timedOut) =>
         _poll?.Invoke(elapsedMs, timedOut) ?? StepResult.Done;
 
-    public void Logged(AutoStep step, StepResult result) =>
+    /// <summary>The step's line in results.jsonl; its fields go with it, so a step the sequence runs alone (wait) has none.</summary>
+    public void Logged(AutoStep step, StepResult result)
+    {
         Append(Results, AutoResults.Line(DateTimeOffset.Now, ++_n, step, result, _fields));
+        _fields = new JObject();
+    }
 
     /// <summary>Adds a line to one of the run's files.</summary>
     public void Append(string file, string line) =>
@@ -396,8 +399,8 @@ internal sealed partial class AutoExecutor : IAutoExecutor
         }
         if (!client.IsConnected)
         {
-            client.Start();
             client.Reconnect();
+            client.Start();
         }
         return Wait((_, timedOut) => client.IsConnected || timedOut ? Over() : StepResult.Pending);
     }
