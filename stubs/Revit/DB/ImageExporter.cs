@@ -1,8 +1,7 @@
 // Stand-in for Revit's image export (Document.ExportImage): one PNG file for each view asked, named as
 // Revit names them ("<file path> - <view type> - <view name>.png"), the size asked across and the view's
 // own proportion down. The views are not rendered: every image is blank (white).
-using System.IO.Compression;
-using System.Text;
+using SkiaSharp;
 
 namespace Autodesk.Revit.DB
 {
@@ -41,43 +40,13 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        /// <summary>A white 8-bit greyscale PNG.</summary>
+        /// <summary>A white PNG.</summary>
         private static byte[] Png(int width, int height)
         {
-            var rows = new MemoryStream();
-            using (var z = new ZLibStream(rows, CompressionLevel.Optimal, true))
-                for (var y = 0; y < height; y++)
-                {
-                    z.WriteByte(0);
-                    z.Write(Enumerable.Repeat((byte)255, width).ToArray());
-                }
-            var png = new MemoryStream();
-            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-            Chunk(png, "IHDR", [.. Big(width), .. Big(height), 8, 0, 0, 0, 0]);
-            Chunk(png, "IDAT", rows.ToArray());
-            Chunk(png, "IEND", []);
-            return png.ToArray();
-        }
-
-        private static void Chunk(Stream png, string type, byte[] data)
-        {
-            var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-            png.Write(Big(data.Length));
-            png.Write(body);
-            png.Write(Big((int)Crc(body)));
-        }
-
-        private static byte[] Big(int n) => [(byte)(n >> 24), (byte)(n >> 16), (byte)(n >> 8), (byte)n];
-
-        private static uint Crc(byte[] bytes)
-        {
-            var c = 0xFFFFFFFFu;
-            foreach (var b in bytes)
-            {
-                c ^= b;
-                for (var k = 0; k < 8; k++) c = (c >> 1) ^ (0xEDB88320u & (0u - (c & 1)));
-            }
-            return ~c;
+            using var bitmap = new SKBitmap(width, height);
+            bitmap.Erase(SKColors.White);
+            using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+            return data.ToArray();
         }
     }
 }
