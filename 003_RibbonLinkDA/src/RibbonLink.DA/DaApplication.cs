@@ -93,12 +93,12 @@ namespace RibbonLink.DA
 
             // The planner sees only the marks of the link being applied; another link's marks stay.
             var applying = record?.Link ?? inputs.Marks.Sheets.FirstOrDefault()?.Link;
-            var plan = DaPlanner.Plan(inputs.Marks, record?.Link, uid =>
-                sheets.TryGetValue(uid, out var sheet)
-                    ? MarkStore.Table(doc, sheet).Marks.Values
-                        .Where(m => string.Equals(m.Link, applying, StringComparison.OrdinalIgnoreCase))
-                        .ToDictionary(m => m.Nm, StringComparer.Ordinal)
-                    : null);
+            // Each sheet's are picked out once: the planner asks again for every mark.
+            var ours = inputs.Marks.Sheets.Select(s => s.Sheet).Distinct().Where(sheets.ContainsKey).ToDictionary(uid => uid,
+                uid => (IReadOnlyDictionary<string, MarkEntry>)MarkStore.Table(doc, sheets[uid]).Marks.Values
+                    .Where(m => string.Equals(m.Link, applying, StringComparison.OrdinalIgnoreCase))
+                    .ToDictionary(m => m.Nm, StringComparer.Ordinal));
+            var plan = DaPlanner.Plan(inputs.Marks, record?.Link, uid => ours.GetValueOrDefault(uid));
             foreach (var problem in plan.Problems) report.AddError(problem);
             report.Failed += plan.Refused + inputs.Marks.BadLines;
             if (plan.Link == null) return;
