@@ -50,6 +50,24 @@ public class LinkTests(AddIn addIn)
     }
 
     [Fact]
+    public void AsksAboutACopyOnceAScriptedRunThatPassedItOverIsDone()
+    {
+        addIn.Open("copy", Model("link-copy").Replace("$FILE", "/elsewhere/copy.json"));
+        string Upsert(int batch) => $"{{\"type\":\"upsert\",\"batch\":{batch},\"link\":\"link-copy\",\"sheet\":\"s1-link-copy\",\"marks\":[{Mark("c", Line(0.2))}]}}";
+        Auto.AutoMode.Active = true;
+        try
+        {
+            addIn.Send(Upsert(21));
+            Assert.Equal("copy: waiting for an answer in Revit", (string)addIn.Heard("result", r => (int)r["batch"] == 21)["failed"][0]["reason"]);
+        }
+        finally { Auto.AutoMode.Active = false; }
+
+        TaskDialog.Answers.Enqueue(TaskDialogResult.Yes);
+        addIn.Send(Upsert(22));
+        Assert.Equal("c", (string)addIn.Heard("result", r => (int)r["batch"] == 22)["ok"].Single());
+    }
+
+    [Fact]
     public void AnswersForSheetsAndInventories()
     {
         var file = addIn.Open("query", Model("link-query"));

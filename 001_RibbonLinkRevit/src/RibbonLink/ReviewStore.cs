@@ -14,6 +14,9 @@ internal static class ReviewStore
 
     private static ReviewQueue? _queue;
 
+    // The file was there but could not be read: its replies join the queue before it is written again.
+    private static bool _unread;
+
     public static ReviewQueue Queue => _queue ??= Load();
 
     public static void Save()
@@ -21,6 +24,17 @@ internal static class ReviewStore
         try
         {
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
+            if (_unread)
+            {
+                var saved = ReviewQueue.Parse(File.Exists(Path) ? File.ReadAllText(Path) : null);
+                foreach (var pdf in saved.Pdfs())
+                {
+                    var waiting = Queue.Pending(pdf);
+                    Queue.Done(pdf, waiting.Count);
+                    foreach (var review in saved.Pending(pdf).Concat(waiting)) Queue.Add(pdf, review);
+                }
+                _unread = false;
+            }
             File.WriteAllText(Path, Queue.ToJson(), new UTF8Encoding(false));
         }
         catch (Exception e)
@@ -35,6 +49,7 @@ internal static class ReviewStore
         catch (Exception e)
         {
             Log.Write("review queue not read: " + e.Message);
+            _unread = File.Exists(Path);
             return ReviewQueue.Parse(null);
         }
     }

@@ -71,6 +71,7 @@ internal sealed partial class AutoExecutor
             options.SetViewsAndSheets([view.Id]);
             doc.ExportImage(options);
             var name = view is ViewSheet sheet ? sheet.SheetNumber : view.Name;
+            if (files.ContainsKey(name)) name += " (" + view.Id + ")";  // a floor and a ceiling plan may share a name
             if (Directory.GetFiles(folder).FirstOrDefault() is { } file) files[name] = file;
             else missing.Add(name);
         }

@@ -21,6 +21,9 @@ internal static class CopyQuestion
     // Copies already asked about this session, so each is asked at most once.
     private static readonly HashSet<string> _asked = new(StringComparer.OrdinalIgnoreCase);
 
+    // Copies a scripted run passed over, each logged once; they are still asked about later.
+    private static readonly HashSet<string> _passed = new(StringComparer.OrdinalIgnoreCase);
+
     /// <returns>True when an answer was taken and saved, so the lookup should run again.</returns>
     public static bool Ask(IReadOnlyList<ModelTarget> copies, bool originalOpen)
     {
@@ -31,7 +34,7 @@ internal static class CopyQuestion
             // A scripted run cannot answer, so it neither stores "no" nor blocks a later
             // interactive run.
             foreach (var copy in copies)
-                if (_asked.Add(copy.Info.Home))
+                if (_passed.Add(copy.Info.Home))
                     Log.Write("copy " + copy.Info.Title + " (" + copy.Info.Home + "): scripted run, not asked; markups are not sent to it");
             return false;
         }

@@ -97,7 +97,13 @@ internal static class LinkPdfFlow
         if (install == null) return null;
 
         var info = ModelReader.Read(doc);
-        var existing = MarkStore.Record(doc);
+        LinkRecord? existing;
+        try { existing = MarkStore.Record(doc); }
+        catch (Exception ex)
+        {
+            problem = L.F("The model's Red Ribbon link could not be read: {problem}", ("problem", ex.Message));
+            return null;
+        }
 
         var block = Publisher.CannotLink(doc, info);
         if (existing == null && block != null)

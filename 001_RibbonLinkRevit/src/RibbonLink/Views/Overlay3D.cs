@@ -77,6 +77,8 @@ namespace RibbonLink.Views
                     part.indices.Dispose();
                 }
                 Parts.Clear();
+                Format.Dispose();
+                Effect.Dispose();
             }
         }
 

@@ -64,6 +64,7 @@ namespace RibbonLink.Core.Link
         public void Stop()
         {
             Task run;
+            CancellationTokenSource stop;
             lock (_gate)
             {
                 if (_run == null)
@@ -71,7 +72,8 @@ namespace RibbonLink.Core.Link
                     return;
                 }
 
-                _stop.Cancel();
+                stop = _stop;
+                stop.Cancel();
                 run = _run;
                 _run = null;
             }
@@ -84,7 +86,7 @@ namespace RibbonLink.Core.Link
             {
             }
 
-            _stop?.Dispose();
+            stop.Dispose();
         }
 
         public void Dispose()

@@ -99,10 +99,10 @@ namespace RibbonLink.Core.Linking
             var changed = 0;
             foreach (var row in Rows)
             {
-                if (row.Strength >= MatchStrength.NumberAndName)
+                if (row.Strength >= MatchStrength.Published)
                     continue;
                 var sheet = PageMatcher.ByNumber(row.Page.Number, Sheets);
-                if (sheet == null)
+                if (sheet == null || row.Selected && row.Sheet?.Uid == sheet.Uid)
                     continue;
                 row.Sheet = sheet;
                 row.Selected = true;
