@@ -1,4 +1,4 @@
-// Stand-in for Red Ribbon's batch commands, as the core calls them (002 core/Batch.cs RibbonBatch):
+// Stand-in for Red Ribbon's batch commands, as the core calls them (002 Batch/Batch.cs RibbonBatch):
 //   revit-pages <pdf> --out <dir>                                  → <dir>/<stem>.pages.json (002 Linking/PdfPage.cs PdfPages.Parse)
 //   revit-link <pdf> --manifest <m.json> --in-place                → links kept in the PDF; the manifest rewritten with the pages linked
 //   revit-marks <pdf> [--markups <set>] [--manifest <m>] --out <dir> → <dir>/<stem>.revit.jsonl (002 Pulling/MarksFile.cs)

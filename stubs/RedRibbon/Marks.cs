@@ -1,7 +1,7 @@
 // Stand-in for Red Ribbon's reading of markups: PDF annotations (Square, Circle, Line, PolyLine, Polygon, a cloud
-// as a Polygon with /BE << /S /C >>, Ink, FreeText) as the core's marks (002 core/Protocol.cs Mark, Session.cs and
+// as a Polygon with /BE << /S /C >>, Ink, FreeText) as the core's marks (002 Protocol/Protocol.cs Mark, Session.cs and
 // LinePrim.cs prims, Style.cs, Reply.cs). Prims are in sheet feet, which the add-in draws as they are on a sheet
-// (001 RibbonLink.Apply/PrimBuilder.cs): page points taken back through the page's sheet_to_page (002
+// (001 Apply/PrimBuilder.cs): page points taken back through the page's sheet_to_page (002
 // Publishing/SheetSpace.cs). Sizes in points (line weight, dash, text) follow the page's scale back to the sheet.
 // Replies are the annotations whose /IRT is the markup; a reply's /State (model Review) is a review status.
 using System.Globalization;
