@@ -65,7 +65,7 @@ namespace RibbonLink.Core.Linking
 				if (start == 0 || window >= MaxTailBytes)
 					return null;
 
-				window *= MaxHops;
+				window = MaxTailBytes;
 			}
 		}
 
