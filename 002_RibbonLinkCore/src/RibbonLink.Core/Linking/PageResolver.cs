@@ -199,11 +199,11 @@ namespace RibbonLink.Core.Linking
 					continue;
 
 				var size = Check(page, match.Sheet);
-				List<ResolvedPage> page_for;
-				if (!choices.TryGetValue(match.Sheet.Uid, out page_for))
-					choices[match.Sheet.Uid] = page_for = new List<ResolvedPage>();
+				List<ResolvedPage> forSheet;
+				if (!choices.TryGetValue(match.Sheet.Uid, out forSheet))
+					choices[match.Sheet.Uid] = forSheet = new List<ResolvedPage>();
 
-				page_for.Add(new ResolvedPage(page, match.Sheet, ResolvedBy.SheetNumber, size));
+				forSheet.Add(new ResolvedPage(page, match.Sheet, ResolvedBy.SheetNumber, size));
 			}
 
 			foreach (var sheet in choices)
@@ -220,7 +220,7 @@ namespace RibbonLink.Core.Linking
 
 		private static SavedResolution Remember(PdfPages pages, IReadOnlyList<ResolvedPage> resolved)
 		{
-			var by_page = resolved.ToDictionary(r => r.Page.Page, r => r.Sheet.Uid);
+			var byPage = resolved.ToDictionary(r => r.Page.Page, r => r.Sheet.Uid);
 			var remembered = Enumerable.Repeat(new SavedPage(0, 0, null), pages.Pages.Count).ToArray();
 			foreach (var page in pages.Pages)
 			{
@@ -228,7 +228,7 @@ namespace RibbonLink.Core.Linking
 					continue;
 
 				remembered[page.Page] = new SavedPage(page.SeenWidthPt, page.SeenHeightPt,
-					by_page.TryGetValue(page.Page, out var sheet) ? sheet : null);
+					byPage.TryGetValue(page.Page, out var sheet) ? sheet : null);
 			}
 
 			return new SavedResolution(pages.Id, remembered);
