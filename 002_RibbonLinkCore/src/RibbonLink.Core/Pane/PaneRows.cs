@@ -45,8 +45,8 @@ namespace RibbonLink.Core.Pane
             string? status = ReviewStatuses.Canonical(reply.Status);
             if (reply.Text.Length == 0)
                 return status != null
-                    ? L.F("{author} set the status to {status}", ("author", (object)reply.Author), ("status", (object)ReviewStatuses.Name(status)))
-                    : L.F("{author} replied", ("author", (object)reply.Author));
+                    ? L.F("{author} set the status to {status}", ("author", reply.Author), ("status", ReviewStatuses.Name(status)))
+                    : L.F("{author} replied", ("author", reply.Author));
             return $"{reply.Author}{(status == null ? string.Empty : $" ({ReviewStatuses.Name(status)})")}: {reply.Text}";
         }
 
@@ -67,7 +67,7 @@ namespace RibbonLink.Core.Pane
                 if (reason != null)
                 {
                     state = SyncKind.Failed;
-                    text = L.F("Failed: {reason}", ("reason", (object)FailureWords.Show(reason)));
+                    text = L.F("Failed: {reason}", ("reason", FailureWords.Show(reason)));
                 }
                 else if (queue != null && queue.HasPending(entry.Sheet, entry.Nm))
                 {
