@@ -56,8 +56,8 @@ namespace RibbonLink.Core.Storage
             foreach (var page in pages.Pages)
             {
                 string sheet;
-                if (fromThis.TryGetValue(page.Page, out var reading))
-                    sheet = reading;
+                if (fromThis.TryGetValue(page.Page, out var placed))
+                    sheet = placed;
                 else if (page.IsLinked
                     && string.Equals(page.Link, link,
                     StringComparison.OrdinalIgnoreCase))
