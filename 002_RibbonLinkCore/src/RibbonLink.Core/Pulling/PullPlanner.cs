@@ -18,7 +18,7 @@ public sealed record SheetPlan(
     int Unchanged,
     int KeptNewer)
 {
-    /// <summary>Time-place the base has been edited somewhere nothing from these sources lands: deleting these would delete that work.</summary>
+    /// <summary>Gone marks the base has edited or owns: deleting these would delete that work.</summary>
     public IReadOnlyList<string> Protected { get; init; } = Array.Empty<string>();
 }
 
@@ -139,8 +139,8 @@ public static class PullPlanner
             {
                 // Sheet content is always safe to drop: it is regenerated. The base may have been edited there, and then deleting it loses work
                 // no program can get back.
-                var base_ = model(sheet, nm);
-                (RvtMarks.DeletableWhenGone(nm, base_?.Edited == true) ? deletes : protectedDeletes).Add(nm);
+                var baseMark = model(sheet, nm);
+                (RvtMarks.DeletableWhenGone(nm, baseMark?.Edited == true) ? deletes : protectedDeletes).Add(nm);
             }
 
             sheets.Add(new SheetPlan(link, sheet, upserts, deletes, unchanged, keptNewer) { Protected = protectedDeletes });
