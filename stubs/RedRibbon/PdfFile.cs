@@ -106,7 +106,7 @@ public static class PdfFile
         return true;
     }
 
-    /// <summary>The pages a manifest (a `publish` message, 002 Protocol/V2.cs) places on sheets.</summary>
+    /// <summary>The pages a manifest (a `publish` message, 002 Protocol/SheetMessages.cs) places on sheets.</summary>
     public static List<Placement> Placements(JObject manifest, int pageCount)
     {
         var link = (string?)manifest["link"];
