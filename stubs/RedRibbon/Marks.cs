@@ -1,5 +1,5 @@
 // Stand-in for Red Ribbon's reading of markups: PDF annotations (Square, Circle, Line, PolyLine, Polygon, a cloud
-// as a Polygon with /BE << /S /C >>, Ink, FreeText) as the core's marks (002 Protocol/Protocol.cs Mark, Session.cs and
+// as a Polygon with /BE << /S /C >>, Ink, FreeText) as the core's marks (002 Protocol/Mark.cs Mark, Prim.cs and
 // LinePrim.cs prims, Style.cs, Reply.cs). Prims are in sheet feet, which the add-in draws as they are on a sheet
 // (001 Apply/PrimBuilder.cs): page points taken back through the page's sheet_to_page (002
 // Publishing/SheetSpace.cs). Sizes in points (line weight, dash, text) follow the page's scale back to the sheet.
