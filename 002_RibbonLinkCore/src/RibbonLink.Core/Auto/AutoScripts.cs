@@ -378,15 +378,15 @@ namespace RibbonLink.Core.Auto
                     return new AutoStep(AutoStepKind.LinkPdf, text, 0, 0, 0, null,
                         ViewCopyMode.Off, path, press);
                 case "wait_rev":
-                    double wring;
-                    if (args.Length != 1 || !TrySeconds(args[0], out wring) || wring <= 0)
+                    double revSeconds;
+                    if (args.Length != 1 || !TrySeconds(args[0], out revSeconds) || revSeconds <= 0)
                     {
                         reason = "wait_rev takes the seconds to wait at most, as wait_rev:SECONDS" +
                                  " (above 0 and up to " +
                                  MaxSeconds.ToString("0", CultureInfo.InvariantCulture) + ")";
                         return null;
                     }
-                    return new AutoStep(AutoStepKind.WaitRev, text, Seconds: wring);
+                    return new AutoStep(AutoStepKind.WaitRev, text, Seconds: revSeconds);
                 case "zoom_one":
                     return NoArgs(AutoStepKind.ZoomOne, text, args, ref reason);
                 case "review":
