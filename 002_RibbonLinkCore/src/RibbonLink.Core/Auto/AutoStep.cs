@@ -59,7 +59,7 @@ namespace RibbonLink.Core.Auto
             AutoStepKind.CloudModel => CloudOpenTimeoutMs,
             AutoStepKind.DrawCloud or AutoStepKind.DrawText => DrawnTimeoutMs,
             AutoStepKind.Review or AutoStepKind.Reply or AutoStepKind.ZoomOne
-                or AutoStepKind.DeleteOne or AutoStepKind.Undo or AutoStepKind.Reconnect => 30_000,
+                or AutoStepKind.DeleteOne or AutoStepKind.Undo or AutoStepKind.Reconnect => SettleTimeoutMs,
             _ => 0,
         };
     }
