@@ -180,7 +180,7 @@ public static class WinPath
                 }
                 else
                 {
-                    char sep = IsWindowsShaped(result) ? @"\"[0] : System.IO.Path.DirectorySeparatorChar;
+                    char sep = IsWindowsShaped(result) ? '\\' : System.IO.Path.DirectorySeparatorChar;
                     result = result + sep + part;
                 }
             }

@@ -249,7 +249,7 @@ namespace RibbonLink.Core.Auto
         {
             return new JObject
             {
-                ["images"] = new JObject(files.Select(kv => new JProperty(kv.Key, (object)kv.Value))),
+                ["images"] = new JObject(files.Select(kv => new JProperty(kv.Key, kv.Value))),
                 ["missing"] = new JArray(missing),
             };
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using RibbonLink.Core.Geometry;
 using RibbonLink.Core.Protocol;
-using PublishPage = RibbonLink.Core.Protocol.PublishPage;
 
 namespace RibbonLink.Core.Publishing
 {
