@@ -3,6 +3,7 @@ using Autodesk.Revit.UI;
 using Microsoft.Win32;
 using RibbonLink.Apply;
 using RibbonLink.Core.Batch;
+using RibbonLink.Core.Geometry;
 using RibbonLink.Core.Linking;
 using RibbonLink.Core.Localization;
 using RibbonLink.Core.Protocol;
@@ -233,7 +234,7 @@ internal static class LinkPdfFlow
         var existing = MarkStore.Record(doc);
         if (existing != null) return existing;
 
-        using var transaction = new Transaction(doc, "Ribbon publish");
+        using var transaction = new Transaction(doc, Names.PublishTransaction);
         try
         {
             transaction.Start();
@@ -267,7 +268,7 @@ internal static class LinkPdfFlow
         var record = PublishRecord.ForLinkedPdf(
             pdf, pages, link, placements, existed, DateTimeOffset.Now);
 
-        using var transaction = new Transaction(doc, "Ribbon publish");
+        using var transaction = new Transaction(doc, Names.PublishTransaction);
         try
         {
             transaction.Start();

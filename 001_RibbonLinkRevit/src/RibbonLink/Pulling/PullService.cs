@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RibbonLink.Apply;
+using RibbonLink.Core.Geometry;
 using RibbonLink.Core.Localization;
 using RibbonLink.Core.Pane;
 using RibbonLink.Core.Pulling;
@@ -471,7 +472,7 @@ internal static class PullService
             return;
         }
 
-        using var tx = new Transaction(doc, "Ribbon pull");
+        using var tx = new Transaction(doc, Names.PullTransaction);
         try
         {
             tx.Start();

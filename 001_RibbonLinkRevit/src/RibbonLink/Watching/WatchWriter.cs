@@ -43,7 +43,7 @@ internal sealed class WatchWriter : IExternalEventHandler
             if (state is null || !doc.IsValidObject || doc.IsReadOnly) continue;
 
             var written = new HashSet<string>(StringComparer.Ordinal);
-            using var tx = new Transaction(doc, "Ribbon markups sync");
+            using var tx = new Transaction(doc, Names.SyncTransaction);
             try
             {
                 tx.Start();
@@ -96,7 +96,7 @@ internal sealed class WatchWriter : IExternalEventHandler
             if (record is null || doc.IsReadOnly) continue;
 
             var announced = new List<Created>();
-            using var tx = new Transaction(doc, "Ribbon markups sync");
+            using var tx = new Transaction(doc, Names.SyncTransaction);
             try
             {
                 tx.Start();
