@@ -29,7 +29,7 @@ internal static class LinkPdfFlow
         var model = Prepare(uiapp, out var problem);
         if (model == null)
         {
-            TaskDialog.Show("Red Ribbon", problem);
+            TaskDialog.Show(Commands.Title, problem);
             return;
         }
 
@@ -40,7 +40,7 @@ internal static class LinkPdfFlow
             table => new LinkPdfDialog(table, chosen, uiapp.MainWindowHandle).ShowDialog() == true);
 
         if (outcome.Text.Length > 0)
-            TaskDialog.Show("Red Ribbon", outcome.Text);
+            TaskDialog.Show(Commands.Title, outcome.Text);
     }
 
     // The file dialog is WPF's, kept in a method of its own so the flow before it runs without WPF loaded.

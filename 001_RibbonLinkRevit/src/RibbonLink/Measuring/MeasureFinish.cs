@@ -97,7 +97,7 @@ internal sealed class MeasureFinish
             DirectContextProbe.Stop();
             Done();
             if (!AutoMode.Active)
-                TaskDialog.Show("Red Ribbon",
+                TaskDialog.Show(Commands.Title,
                     L.F("Measure Link could not finish:\n{error}\n\nThe files so far are in {folder}\nDetails are in {log}",
                         ("error", e2.Message), ("folder", _folder), ("log", Log.Path)));
         }

@@ -69,7 +69,7 @@ internal static class PullService
 
         if (!dialog || reason != PullReason.Manual)
             return;
-        TaskDialog.Show("Red Ribbon", text);
+        TaskDialog.Show(Commands.Title, text);
     }
 
     /// <summary>Schedules reads; the clock for deferred ones, and for marks that nothing announces.</summary>
