@@ -43,7 +43,7 @@ internal static class MeasureDrawing
 {
     private const string MarkersTransaction = "Ribbon Measure Link markers";
     private const string TimingTransaction = "Ribbon Measure Link timing";
-    private const int BatchLines = 500;
+    private const int BatchLines = MeasureBatch.Lines;
     private const double Margin = 0.05;
     private const double LineLength = 0.1;
     private const double Dash = 0.03;
@@ -173,7 +173,7 @@ internal static class MeasureDrawing
         var made = builder.Build(new FillPrim([outline]), style, null);
         if (!made.Exists(e => e is ImageInstance))
            throw new InvalidOperationException("the fill was not drawn as a picture");
-        run.Fill = new MeasureFill(box, 50, null, "image");
+        run.Fill = new MeasureFill(box, MeasureMarkers.FillTransparency, null, MeasureFill.Image);
     }
 
     /// <summary>The Thin Lines subcategory of Lines, or null if the document has none.</summary>

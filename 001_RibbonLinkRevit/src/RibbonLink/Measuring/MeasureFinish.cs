@@ -132,7 +132,7 @@ internal sealed class MeasureFinish
             : null;
         _final = _report with { DirectContext3D = answer, Notes = notes };
 
-        var reportPath = Path.Combine(_folder, "report.json");
+        var reportPath = Path.Combine(_folder, MeasureFiles.ReportName);
         File.WriteAllText(reportPath, _final.ToText(), new UTF8Encoding(false));
         Log.Write($"measure: report written to {reportPath}");
 
@@ -167,7 +167,7 @@ internal sealed class MeasureFinish
 
     private static RibbonAnswer RunRibbon(string folder, string reportPath, MeasureReport report)
     {
-        var answers = Path.Combine(folder, "summary.txt");
+        var answers = Path.Combine(folder, MeasureFiles.SummaryName);
         string? why;
         try
         {

@@ -3,6 +3,7 @@ using Autodesk.Revit.UI;
 using RibbonLink.Core.Auto;
 using RibbonLink.Core.Protocol;
 using RibbonLink.Core.Publishing;
+using RibbonLink.Core.Storage;
 using RibbonLink.Identity;
 
 namespace RibbonLink.Publishing;
@@ -40,7 +41,7 @@ internal static class UpdateExporter
         var destination = PublishFiles.DefaultFolder(Path.GetTempPath());
         try
         {
-            var result = Publisher.Run(target.Doc, sheets, destination, "update");
+            var result = Publisher.Run(target.Doc, sheets, destination, PublishRecord.UpdateKind);
             var delivered = Host.Send(result.Message);
             if (!delivered)
                 Log.Write($"export: the new PDF {result.Pdf} could not be sent, Red Ribbon is not connected");

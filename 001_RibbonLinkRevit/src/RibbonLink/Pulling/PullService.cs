@@ -31,7 +31,7 @@ internal static class PullService
     private static Timer? _poll;
 
     /// <summary>Files that changed, left to settle for a quiet spell so a burst is read once.</summary>
-    public static PullTriggers Triggers { get; } = new(3000L);
+    public static PullTriggers Triggers { get; } = new(PullTriggers.DefaultQuietMs);
 
     /// <summary>How many readings a file gets before it is left alone until it changes.</summary>
     private const int MaxAttempts = 5;
@@ -76,7 +76,7 @@ internal static class PullService
     public static void Start()
     {
         _tick = new(_ => OnTick(), null, 1000, 1000);
-        _poll = new(_ => OnPoll(), null, 120000L, 120000L);
+        _poll = new(_ => OnPoll(), null, PullTriggers.PollEveryMs, PullTriggers.PollEveryMs);
     }
 
     public static void Stop()
