@@ -157,8 +157,8 @@ namespace RibbonLink.Pulling
 
                 // Placing is asked for when nothing was linked, or when the run
                 // says fewer pages were linked than the file has.
-                bool mark = RibbonBatch.PagesLinked(message, out int linked, out int pages) && linked < pages;
-                return (read.Unlinked || mark)
+                bool partlyLinked = RibbonBatch.PagesLinked(message, out int linked, out int pages) && linked < pages;
+                return (read.Unlinked || partlyLinked)
                     ? Place(install, source, job, found, work, ticks, read)
                     : read.WithPages(PagesOutcome.AllLinked(source.Pdf));
             }
@@ -241,11 +241,11 @@ namespace RibbonLink.Pulling
 
             string placedDir = Path.Combine(dir, "placed");
             Directory.CreateDirectory(placedDir);
-            SourceRead read2 = Interpret(source, RibbonProcess.Run(install, RibbonBatch.Marks(source.Pdf, placedDir, source.Markups, manifestFile)),
+            SourceRead placed = Interpret(source, RibbonProcess.Run(install, RibbonBatch.Marks(source.Pdf, placedDir, source.Markups, manifestFile)),
                                          placedDir, ticks, out var _);
             Log.Write(source.Pdf + ": " + resolution.Resolved.Count + " page(s) placed on sheets in memory" +
-                      (read2.Ok ? string.Empty : "; read failed: " + read2.Problem));
-            return read2.Ok ? read2.WithPages(outcome) : read2;
+                      (placed.Ok ? string.Empty : "; read failed: " + placed.Problem));
+            return placed.Ok ? placed.WithPages(outcome) : placed;
         }
 
         /// <summary>The first of the lines, trimmed. Most stderr text is long; the

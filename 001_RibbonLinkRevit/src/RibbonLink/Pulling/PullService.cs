@@ -309,9 +309,9 @@ internal static class PullService
 
         var failedUpserts = new Dictionary<string, ISet<string>>(StringComparer.Ordinal);
         var failedDeletes = new Dictionary<string, ISet<string>>(StringComparer.Ordinal);
-        var wrote = false;
+        var transient = false;
         foreach (var sp in plan.Sheets)
-            wrote |= Write(doc, sp, report, failedUpserts, failedDeletes);
+            transient |= Write(doc, sp, report, failedUpserts, failedDeletes);
 
         var next = plan.Complete(record.Log.Pull, failedUpserts, failedDeletes);
         PagesOutcome.Remember(next, reading.Reads);
@@ -321,7 +321,7 @@ internal static class PullService
         foreach (var read in reading.Reads)
         {
             reading.Signatures.TryGetValue(read.Source.Key, out var signature);
-            Settle(read, signature, wrote);
+            Settle(read, signature, transient);
         }
 
         lock (Gate)
@@ -406,7 +406,7 @@ internal static class PullService
             return IsTransient(why!);
         }
 
-        var changed = false;
+        var transient = false;
         var label = target.Sheet.SheetNumber;
         var applier = new MarkApplier(target);
 
@@ -416,7 +416,7 @@ internal static class PullService
             var outcome = applier.Delete(sp.Deletes);
             Host.Status.Record(sp.Sheet, outcome.Ok, outcome.Failed);
             report.Removed += outcome.Ok.Count;
-            changed |= Failed(failedDeletes, sp.Sheet, outcome, label, report, removing: true);
+            transient |= Failed(failedDeletes, sp.Sheet, outcome, label, report, removing: true);
         }
 
         if (sp.Upserts.Count > 0)
@@ -424,10 +424,10 @@ internal static class PullService
             var outcome = applier.Upsert(sp.Upserts);
             Host.Status.Record(sp.Sheet, outcome.Ok, outcome.Failed);
             report.Written += outcome.Ok.Count;
-            changed |= Failed(failedUpserts, sp.Sheet, outcome, label, report, removing: false);
+            transient |= Failed(failedUpserts, sp.Sheet, outcome, label, report, removing: false);
         }
 
-        return changed;
+        return transient;
     }
 
     private static bool Failed(Dictionary<string, ISet<string>> into, string sheet, ApplyOutcome outcome,

@@ -76,13 +76,13 @@ namespace RibbonLink.Watching
             List<string> transactions = new List<string>(e.GetTransactionNames());
             bool ours = false;
             foreach (string name in transactions) ours |= CoreNames.IsOwnTransaction(name);
-            bool withoutCopies = e.Operation != UndoOperation.TransactionCommitted;
+            bool undoOrRedo = e.Operation != UndoOperation.TransactionCommitted;
 
             if (ours)
             {
                 // Undo or redo of our own transactions: rescan, and when wanted
                 // resend the touched sheets' inventories.
-                if (withoutCopies)
+                if (undoOrRedo)
                 {
                     List<string> touched = CoreUndo.Wanted(transactions, true, Host.Client != null && Host.Client.IsConnected)
                         ? Touched(doc, state, record, e) : null;
@@ -102,7 +102,7 @@ namespace RibbonLink.Watching
                     Note(doc, state, record.Link, modified.Value);
             }
 
-            if (withoutCopies) RescanAll(doc, state);
+            if (undoOrRedo) RescanAll(doc, state);
             else if (state.Marks.MarkCount > 0) RescanTaggedAdditions(doc, state, e);
             if (UserSettings.Current.SendDrawn) NoteDrawn(doc, e);
         }

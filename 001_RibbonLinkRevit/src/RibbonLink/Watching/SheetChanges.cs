@@ -18,10 +18,10 @@ internal static class SheetChanges
         var dirty = state.Dirty;
         if (dirty.All && !dirty.HasExemptions) return;
 
-        ElementOwner been;
+        ElementOwner mark;
         foreach (var id in e.GetDeletedElementIds())
         {
-            if (state.Marks.TryOwner(id.Value, out been)) dirty.Mark(been.Sheet);
+            if (state.Marks.TryOwner(id.Value, out mark)) dirty.Mark(mark.Sheet);
             else dirty.MarkAll();                        // unattributable: batch full
             if (dirty.All) return;
         }
