@@ -75,7 +75,7 @@ public sealed class LinkPdfCommand : IExternalCommand
     public Result Execute(ExternalCommandData data, ref string message, ElementSet elements) =>
         Commands.Run("Link PDF", ref message, () =>
         {
-            LinkPdfFlow.Run(data.Application, (string?)null);
+            LinkPdfFlow.Run(data.Application, null);
             return Result.Succeeded;
         });
 }

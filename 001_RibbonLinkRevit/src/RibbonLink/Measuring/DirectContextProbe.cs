@@ -81,8 +81,7 @@ internal sealed class DirectContextProbe : IDirectContext3DServer
 
     private static MultiServerService? Service()
     {
-        var svc = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.DirectContext3DService);
-        return svc as MultiServerService;
+        return ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.DirectContext3DService) as MultiServerService;
     }
 
     private void Reset()

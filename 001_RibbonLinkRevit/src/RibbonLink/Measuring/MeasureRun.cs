@@ -7,7 +7,6 @@ using RibbonLink.Core.Geometry;
 using RibbonLink.Core.Measuring;
 using RibbonLink.Core.Publishing;
 using RibbonLink.Publishing;
-using SWS = RibbonLink.Apply.Worksharing;
 
 namespace RibbonLink.Measuring
 {
@@ -34,7 +33,7 @@ namespace RibbonLink.Measuring
                     sheet, stems[i], new Rect(o.Min.U, o.Min.V, o.Max.U, o.Max.V),
                     TitleBlockName(doc, sheet));
                 // Ownership is read before anything is written.
-                try { run.Blocker = SWS.Blocker(doc, sheet); }
+                try { run.Blocker = Worksharing.Blocker(doc, sheet); }
                 catch (Exception ex)
                 {
                     Log.Write("measure: ownership of sheet " + sheet.SheetNumber

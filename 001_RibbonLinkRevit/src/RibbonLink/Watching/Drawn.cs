@@ -109,7 +109,7 @@ namespace RibbonLink.Watching
 
         private static Rgb? FromColor(Autodesk.Revit.DB.Color c)
         {
-            return c == null || !c.IsValid ? null : (Rgb?)new Rgb(c.Red, c.Green, c.Blue);
+            return c == null || !c.IsValid ? null : new Rgb(c.Red, c.Green, c.Blue);
         }
     }
 }
