@@ -3,6 +3,7 @@ using Autodesk.Revit.UI;
 using Microsoft.Win32;
 using RibbonLink.Apply;
 using RibbonLink.Core.Batch;
+using RibbonLink.Core.Geometry;
 using RibbonLink.Core.Linking;
 using RibbonLink.Core.Localization;
 using RibbonLink.Core.Protocol;
@@ -28,7 +29,7 @@ internal static class LinkPdfFlow
         var model = Prepare(uiapp, out var problem);
         if (model == null)
         {
-            TaskDialog.Show("Red Ribbon", problem);
+            TaskDialog.Show(Commands.Title, problem);
             return;
         }
 
@@ -39,7 +40,7 @@ internal static class LinkPdfFlow
             table => new LinkPdfDialog(table, chosen, uiapp.MainWindowHandle).ShowDialog() == true);
 
         if (outcome.Text.Length > 0)
-            TaskDialog.Show("Red Ribbon", outcome.Text);
+            TaskDialog.Show(Commands.Title, outcome.Text);
     }
 
     // The file dialog is WPF's, kept in a method of its own so the flow before it runs without WPF loaded.
@@ -233,7 +234,7 @@ internal static class LinkPdfFlow
         var existing = MarkStore.Record(doc);
         if (existing != null) return existing;
 
-        using var transaction = new Transaction(doc, "Ribbon publish");
+        using var transaction = new Transaction(doc, Names.PublishTransaction);
         try
         {
             transaction.Start();
@@ -267,7 +268,7 @@ internal static class LinkPdfFlow
         var record = PublishRecord.ForLinkedPdf(
             pdf, pages, link, placements, existed, DateTimeOffset.Now);
 
-        using var transaction = new Transaction(doc, "Ribbon publish");
+        using var transaction = new Transaction(doc, Names.PublishTransaction);
         try
         {
             transaction.Start();

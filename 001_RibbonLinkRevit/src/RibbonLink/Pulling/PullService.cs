@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RibbonLink.Apply;
+using RibbonLink.Core.Geometry;
 using RibbonLink.Core.Localization;
 using RibbonLink.Core.Pane;
 using RibbonLink.Core.Pulling;
@@ -30,7 +31,7 @@ internal static class PullService
     private static Timer? _poll;
 
     /// <summary>Files that changed, left to settle for a quiet spell so a burst is read once.</summary>
-    public static PullTriggers Triggers { get; } = new(3000L);
+    public static PullTriggers Triggers { get; } = new(PullTriggers.DefaultQuietMs);
 
     /// <summary>How many readings a file gets before it is left alone until it changes.</summary>
     private const int MaxAttempts = 5;
@@ -68,14 +69,14 @@ internal static class PullService
 
         if (!dialog || reason != PullReason.Manual)
             return;
-        TaskDialog.Show("Red Ribbon", text);
+        TaskDialog.Show(Commands.Title, text);
     }
 
     /// <summary>Schedules reads; the clock for deferred ones, and for marks that nothing announces.</summary>
     public static void Start()
     {
         _tick = new(_ => OnTick(), null, 1000, 1000);
-        _poll = new(_ => OnPoll(), null, 120000L, 120000L);
+        _poll = new(_ => OnPoll(), null, PullTriggers.PollEveryMs, PullTriggers.PollEveryMs);
     }
 
     public static void Stop()
@@ -308,9 +309,9 @@ internal static class PullService
 
         var failedUpserts = new Dictionary<string, ISet<string>>(StringComparer.Ordinal);
         var failedDeletes = new Dictionary<string, ISet<string>>(StringComparer.Ordinal);
-        var wrote = false;
+        var transient = false;
         foreach (var sp in plan.Sheets)
-            wrote |= Write(doc, sp, report, failedUpserts, failedDeletes);
+            transient |= Write(doc, sp, report, failedUpserts, failedDeletes);
 
         var next = plan.Complete(record.Log.Pull, failedUpserts, failedDeletes);
         PagesOutcome.Remember(next, reading.Reads);
@@ -320,7 +321,7 @@ internal static class PullService
         foreach (var read in reading.Reads)
         {
             reading.Signatures.TryGetValue(read.Source.Key, out var signature);
-            Settle(read, signature, wrote);
+            Settle(read, signature, transient);
         }
 
         lock (Gate)
@@ -405,7 +406,7 @@ internal static class PullService
             return IsTransient(why!);
         }
 
-        var changed = false;
+        var transient = false;
         var label = target.Sheet.SheetNumber;
         var applier = new MarkApplier(target);
 
@@ -415,7 +416,7 @@ internal static class PullService
             var outcome = applier.Delete(sp.Deletes);
             Host.Status.Record(sp.Sheet, outcome.Ok, outcome.Failed);
             report.Removed += outcome.Ok.Count;
-            changed |= Failed(failedDeletes, sp.Sheet, outcome, label, report, removing: true);
+            transient |= Failed(failedDeletes, sp.Sheet, outcome, label, report, removing: true);
         }
 
         if (sp.Upserts.Count > 0)
@@ -423,10 +424,10 @@ internal static class PullService
             var outcome = applier.Upsert(sp.Upserts);
             Host.Status.Record(sp.Sheet, outcome.Ok, outcome.Failed);
             report.Written += outcome.Ok.Count;
-            changed |= Failed(failedUpserts, sp.Sheet, outcome, label, report, removing: false);
+            transient |= Failed(failedUpserts, sp.Sheet, outcome, label, report, removing: false);
         }
 
-        return changed;
+        return transient;
     }
 
     private static bool Failed(Dictionary<string, ISet<string>> into, string sheet, ApplyOutcome outcome,
@@ -471,7 +472,7 @@ internal static class PullService
             return;
         }
 
-        using var tx = new Transaction(doc, "Ribbon pull");
+        using var tx = new Transaction(doc, Names.PullTransaction);
         try
         {
             tx.Start();
