@@ -184,7 +184,7 @@ internal static class DocumentResolver
         var open = new List<Document>();
         var records = new List<LinkRecord?>();
         var sheets = new List<ViewSheet?>();
-        var katas = new List<OpenModel>();
+        var models = new List<OpenModel>();
 
         foreach (var doc in ModelReader.OpenProjects(app))
         {
@@ -197,7 +197,7 @@ internal static class DocumentResolver
 
             // A model that carries the sheet but has no link record yet is matched by
             // its project number instead.
-            katas.Add(new OpenModel(
+            models.Add(new OpenModel(
                 record?.Link,
                 sheet != null,
                 record == null && sheet != null ? ModelReader.Read(doc).ProjectNumber : null));
@@ -205,7 +205,7 @@ internal static class DocumentResolver
 
         // Every open model that carries the link or the sheet becomes a candidate.
         var pairs = new List<Target>();
-        foreach (var candidate in LinkCandidates.Pick(katas, link))
+        foreach (var candidate in LinkCandidates.Pick(models, link))
         {
             var doc = open[candidate.Index];
             var info = ModelReader.Read(doc);
@@ -219,7 +219,7 @@ internal static class DocumentResolver
             if (Unlinked.Add(MarkStore.KeyOf(doc) + "\x01" + link))
                 Log.Write(info.Title + " has no Red Ribbon link yet (it comes with a sync with central): "
                     + "Red Ribbon's link " + link + " is written there by sheet, project "
-                    + katas[candidate.Index].ProjectNumber + ", with no link record made");
+                    + models[candidate.Index].ProjectNumber + ", with no link record made");
 
             pairs.Add(new Target(doc, sheets[candidate.Index]!, info,
                 new LinkRecord(link, info.Home, new PublishLog())));

@@ -81,17 +81,17 @@ internal static class ModelReader
 
         // The link record gives the link, and the home it was made under tells a copy
         // from the original.
-        LinkRecord? kata = null;
-        try { kata = MarkStore.Record(doc); }
+        LinkRecord? record = null;
+        try { record = MarkStore.Record(doc); }
         catch (Exception ex) { Log.Write("link storage unreadable in " + doc.Title + ": " + ex.Message); }
 
         string? number = null;
         try { number = doc.ProjectInformation?.Number; } catch (Exception) { }
 
         return new ModelInfo(
-            kata?.Link,
+            record?.Link,
             id.Kind, id.Home, doc.Title, string.IsNullOrWhiteSpace(number) ? null : number,
             string.IsNullOrEmpty(doc.PathName) ? null : doc.PathName,
-            ModelHome.IsCopy(id.Home, kata?.Home));
+            ModelHome.IsCopy(id.Home, record?.Home));
     }
 }
