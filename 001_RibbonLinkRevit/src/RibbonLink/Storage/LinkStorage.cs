@@ -41,7 +41,7 @@ namespace RibbonLink.Storage
 
         public static void Write(Document doc, LinkRecord record)
         {
-            Element storage = (Element)Find(doc) ?? (Element)DataStorage.Create(doc);
+            Element storage = Find(doc) ?? DataStorage.Create(doc);
             Entity entity = new Entity(Schemas.Link());
             entity.Set(Schemas.LinkId, record.Link);
             entity.Set(Schemas.LinkHome, record.Home);
@@ -76,7 +76,7 @@ namespace RibbonLink.Storage
             foreach (Element element in new FilteredElementCollector(doc).OfClass(typeof(DataStorage)))
             {
                 Entity entity = element.GetEntity(schema);
-                if (entity != null && entity.IsValid()) return (DataStorage)(Element)element;
+                if (entity != null && entity.IsValid()) return (DataStorage)element;
             }
             return null;
         }

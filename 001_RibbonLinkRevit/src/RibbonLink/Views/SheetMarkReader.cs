@@ -111,8 +111,7 @@ namespace RibbonLink.Views
               Math.Atan2(arc.XDirection.Y, arc.XDirection.X) * 180 / Math.PI);
           else
           {
-            var a = arc;
-            yield return new ArcPrim(Sheet(a.GetEndPoint(0)), Sheet(a.GetEndPoint(1)), Sheet(a.Evaluate(0.5, true)));
+            yield return new ArcPrim(Sheet(arc.GetEndPoint(0)), Sheet(arc.GetEndPoint(1)), Sheet(arc.Evaluate(0.5, true)));
           }
           break;
         case Ellipse ellipse when ellipse.IsClosed:
