@@ -189,7 +189,7 @@ namespace RibbonLink.Views
                 var paths = Paths(doc);
                 lines = paths.Count;
                 var bounds = OverlayBuffers.Bounds(paths);
-                if (bounds.HasValue) built = new DocOverlay(OverlayBuffers.Build(paths, 60000), bounds.Value);
+                if (bounds.HasValue) built = new DocOverlay(OverlayBuffers.Build(paths, OverlayBuffers.MaxVertices), bounds.Value);
             }
             lock (Gate)
             {

@@ -107,7 +107,7 @@ namespace RibbonLink.Views
         Log.Write(sheetMark.Mark.Nm + ": " + skipped + " (left out of " + view.Name + ")");
       var frame = plan.Region.Frame;
       var builder = new PrimBuilder(_doc, view, StylesOf(view),
-        Xyz(frame.Origin), Xyz(frame.Right), Xyz(frame.Up), plan.ModelPerSheet, 20000);
+        Xyz(frame.Origin), Xyz(frame.Right), Xyz(frame.Up), plan.ModelPerSheet, ViewPlanner.MaxModelFt);
       var mark = sheetMark.Mark;
       var drawn = new List<(int Part, Element Element)>();
       foreach (var planned in plan.Prims)

@@ -156,7 +156,7 @@ namespace RibbonLink.Views
 
             ViewFrame frame = plan.Region.Frame;
             var builder = new PrimBuilder(_doc, view, StylesOf(view),
-                Xyz(frame.Origin), Xyz(frame.Right), Xyz(frame.Up), plan.ModelPerSheet, 20000);
+                Xyz(frame.Origin), Xyz(frame.Right), Xyz(frame.Up), plan.ModelPerSheet, ViewPlanner.MaxModelFt);
 
             Core.Protocol.Mark mark = sheetMark.Mark;
 
