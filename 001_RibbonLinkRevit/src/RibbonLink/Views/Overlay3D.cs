@@ -373,9 +373,9 @@ namespace RibbonLink.Views
                 var made = new Rendered();
                 foreach (var chunk in overlay.Chunks)
                 {
-                    int vertexBytes = VertexPositionColored.GetSizeInFloats() * chunk.VertexCount;
-                    var vb = new VertexBuffer(vertexBytes);
-                    vb.Map(vertexBytes);
+                    int vertexFloats = VertexPositionColored.GetSizeInFloats() * chunk.VertexCount;
+                    var vb = new VertexBuffer(vertexFloats);
+                    vb.Map(vertexFloats);
                     var vertices = vb.GetVertexStreamPositionColored();
                     for (int i = 0; i < chunk.VertexCount; i++)
                     {
@@ -386,14 +386,14 @@ namespace RibbonLink.Views
                     }
                     vb.Unmap();
 
-                    int indexBytes = IndexLine.GetSizeInShortInts() * chunk.LineCount;
-                    var ib = new IndexBuffer(indexBytes);
-                    ib.Map(indexBytes);
+                    int indexShorts = IndexLine.GetSizeInShortInts() * chunk.LineCount;
+                    var ib = new IndexBuffer(indexShorts);
+                    ib.Map(indexShorts);
                     var lines = ib.GetIndexStreamLine();
                     for (int i = 0; i < chunk.LineCount; i++)
                         lines.AddLine(new IndexLine(chunk.Lines[2 * i], chunk.Lines[2 * i + 1]));
                     ib.Unmap();
-                    made.Parts.Add((vb, ib, chunk.VertexCount, indexBytes, chunk.LineCount));
+                    made.Parts.Add((vb, ib, chunk.VertexCount, indexShorts, chunk.LineCount));
                 }
                 return made;
             }
