@@ -138,7 +138,7 @@ namespace RibbonLink.Apply
                         foreach (LinePrim edge in plan.Edges)
                             made.Add(Detail(Line.CreateBound(Xyz(edge.A), Xyz(edge.B)), plan.EdgeStyle));
                     }
-                    catch (System.Exception) { foreach (DbElement e2 in made) _doc.Delete(e2.Id); throw; }
+                    catch (System.Exception) { foreach (DbElement drawn in made) _doc.Delete(drawn.Id); throw; }
                     return made;
                 default:
                     throw new System.InvalidOperationException(plan.Problem ?? "nothing to draw");

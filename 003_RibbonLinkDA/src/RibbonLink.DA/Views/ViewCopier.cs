@@ -165,10 +165,10 @@ namespace RibbonLink.Views
             {
                 try
                 {
-                    ElementId symbol;
-                    sheetMark.ImageTypes.TryGetValue(item.Part, out symbol);
+                    ElementId imageType;
+                    sheetMark.ImageTypes.TryGetValue(item.Part, out imageType);
 
-                    foreach (Element element in builder.Build(item.Prim, mark, symbol))
+                    foreach (Element element in builder.Build(item.Prim, mark, imageType))
                         made.Add((item.Part, element));
                 }
                 catch (Exception error)
