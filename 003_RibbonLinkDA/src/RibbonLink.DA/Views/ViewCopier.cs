@@ -156,7 +156,7 @@ namespace RibbonLink.Views
 
             ViewFrame frame = plan.Region.Frame;
             var builder = new PrimBuilder(_doc, view, StylesOf(view),
-                Xyz(frame.Origin), Xyz(frame.Right), Xyz(frame.Up), plan.ModelPerSheet, 20000);
+                Xyz(frame.Origin), Xyz(frame.Right), Xyz(frame.Up), plan.ModelPerSheet, ViewPlanner.MaxModelFt);
 
             Core.Protocol.Mark mark = sheetMark.Mark;
 
@@ -165,10 +165,10 @@ namespace RibbonLink.Views
             {
                 try
                 {
-                    ElementId symbol;
-                    sheetMark.ImageTypes.TryGetValue(item.Part, out symbol);
+                    ElementId imageType;
+                    sheetMark.ImageTypes.TryGetValue(item.Part, out imageType);
 
-                    foreach (Element element in builder.Build(item.Prim, mark, symbol))
+                    foreach (Element element in builder.Build(item.Prim, mark, imageType))
                         made.Add((item.Part, element));
                 }
                 catch (Exception error)
