@@ -344,13 +344,13 @@ namespace RibbonLink.Apply
             var prior = entry.Meta ?? MarkMeta.From(mark, anchor: null, text: null);
             var content = prior.Reviewed(mark);
 
-            var gone = RibbonLink.Storage.TagWriter.WriteMeta(
+            var written = TagWriter.WriteMeta(
                 Doc, entry, content, mark.Rev, entry.Edited);
-            if (gone.Count == 0)
+            if (written.Count == 0)
                 return "nothing to update";
 
             Cache.Set(new MarkEntry(mark.Nm, entry.Link, SheetUid, mark.Rev,
-                entry.Edited, content, gone));
+                entry.Edited, content, written));
             return null;
         }
 
@@ -371,9 +371,9 @@ namespace RibbonLink.Apply
             foreach (var (_, e) in created)
                 if (e is TextNote t) { note = t.Text; break; }
 
-            var record = MarkMeta.From(mark, anchor, note);
+            var meta = MarkMeta.From(mark, anchor, note);
 
-            var json = record.ToJson();
+            var json = meta.ToJson();
             var body = "Red Ribbon markup: " + mark.Subject
                 + (mark.Author.Length > 0 ? $" ({mark.Author})" : "");
 
@@ -395,7 +395,7 @@ namespace RibbonLink.Apply
             }
 
             Cache.Set(new MarkEntry(mark.Nm, _target.Record.Link, SheetUid,
-                mark.Rev, false, record, ids));
+                mark.Rev, false, meta, ids));
         }
     }
 }
