@@ -14,9 +14,9 @@ namespace RibbonLink
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "RibbonLink", "settings.json");
 
-        static global::RibbonLink.Core.Settings.AddInSettings _current;
+        static AddInSettings _current;
 
-        public static global::RibbonLink.Core.Settings.AddInSettings Current =>
+        public static AddInSettings Current =>
             _current ?? (_current = Load());
 
         public static void Save()
@@ -34,18 +34,18 @@ namespace RibbonLink
             }
         }
 
-        static global::RibbonLink.Core.Settings.AddInSettings Load()
+        static AddInSettings Load()
         {
             try
             {
                 return File.Exists(Path)
-                    ? global::RibbonLink.Core.Settings.AddInSettings.Parse(File.ReadAllText(Path))
-                    : new global::RibbonLink.Core.Settings.AddInSettings();
+                    ? AddInSettings.Parse(File.ReadAllText(Path))
+                    : new AddInSettings();
             }
             catch (Exception error)
             {
                 Log.Write("settings not read: " + error.Message);
-                return new global::RibbonLink.Core.Settings.AddInSettings();
+                return new AddInSettings();
             }
         }
     }
