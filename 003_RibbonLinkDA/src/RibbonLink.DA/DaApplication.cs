@@ -95,7 +95,7 @@ namespace RibbonLink.DA
             var applying = record?.Link ?? inputs.Marks.Sheets.FirstOrDefault()?.Link;
             // Each sheet's are picked out once: the planner asks again for every mark.
             var ours = inputs.Marks.Sheets.Select(s => s.Sheet).Distinct().Where(sheets.ContainsKey).ToDictionary(uid => uid,
-                uid => (IReadOnlyDictionary<string, MarkEntry>)MarkStore.Table(doc, sheets[uid]).Marks.Values
+                uid => MarkStore.Table(doc, sheets[uid]).Marks.Values
                     .Where(m => string.Equals(m.Link, applying, StringComparison.OrdinalIgnoreCase))
                     .ToDictionary(m => m.Nm, StringComparer.Ordinal));
             var plan = DaPlanner.Plan(inputs.Marks, record?.Link, uid => ours.GetValueOrDefault(uid));
