@@ -6,7 +6,7 @@ using RibbonLink.Core.Geometry;
 
 namespace RibbonLink.Apply
 {
-    // Where a markup's part points on its sheet, for gathering them in an arrow target. Sheet
+    // Where a markup's part sits on its sheet, kept to tell later whether it was moved. Sheet
     // coordinates, the same space the markup is anchored in.
     internal static class Anchors
     {
