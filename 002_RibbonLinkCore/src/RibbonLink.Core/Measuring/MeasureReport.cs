@@ -160,7 +160,7 @@ namespace RibbonLink.Core.Measuring
         {
             var lines = new List<string>();
             if (report.Batch == null)
-                lines.Add("The timing of " + 500
+                lines.Add("The timing of " + MeasureBatch.Lines
                     + " detail lines was not run.");
             else
                 lines.Add(report.Batch.Elements.ToString(
@@ -219,7 +219,7 @@ namespace RibbonLink.Core.Measuring
             {
                 line.Append(", transparency fill ")
                     .Append(sheet.Fill.Transparency.ToString(c)).Append(" percent");
-                if (sheet.Fill.Kind == "image")
+                if (sheet.Fill.Kind == MeasureFill.Image)
                     line.Append(" as a picture");
                 else
                     line.Append(" (read back ")
