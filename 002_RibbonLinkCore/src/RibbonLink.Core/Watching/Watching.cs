@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RibbonLink.Core.Geometry;
 
 namespace RibbonLink.Core.Watching
 {
@@ -109,8 +110,8 @@ namespace RibbonLink.Core.Watching
             bool ours = false;
             foreach (var n in transactionNames)
             {
-                if (n == "Remove Ribbon markups") return false;
-                ours |= n == "Ribbon markups" || n == "Ribbon markups sync";
+                if (n == Names.RemoveTransaction) return false;
+                ours |= n == Names.Transaction || n == Names.SyncTransaction;
             }
             return ours;
         }
