@@ -37,7 +37,7 @@ public static class FillPictures
         }
 
         // Thinner than the minimum size cannot become a picture.
-        if (box.Width < 0.00256 || box.Height < 0.00256) return Nothing("fill is too thin to draw as a picture");
+        if (box.Width < PrimCheck.ModelTolerance || box.Height < PrimCheck.ModelTolerance) return Nothing("fill is too thin to draw as a picture");
 
         double perFoot = PixelsPerFoot;
         double longest = Math.Max(box.Width, box.Height);

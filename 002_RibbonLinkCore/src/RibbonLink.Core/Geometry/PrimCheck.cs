@@ -14,7 +14,7 @@ public static class PrimCheck
     /// <summary>Smallest area a kept fill loop may have, in square feet.</summary>
     const double AreaFloor = ModelTolerance * ModelTolerance;
     /// <summary>Points closer than this are one point, and a line under it is not a line.</summary>
-    const double ModelTolerance = 0.00256;
+    internal const double ModelTolerance = 0.00256;
     public static string? Problem(Prim p, double maxCoordinate = 1000)
     {
         switch (p)
