@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using RibbonLink.Apply;
+using RibbonLink.Core.Geometry;
 using RibbonLink.Core.Localization;
 using RibbonLink.Core.Storage;
 using RibbonLink.Core.Views;
@@ -45,7 +46,7 @@ namespace RibbonLink.Views
 
             try
             {
-                using (Transaction t = new Transaction(doc, "Ribbon views"))
+                using (Transaction t = new Transaction(doc, Names.ViewsTransaction))
                 {
                     t.Start();
                     try

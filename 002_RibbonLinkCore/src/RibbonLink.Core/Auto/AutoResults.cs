@@ -28,7 +28,7 @@ namespace RibbonLink.Core.Auto
                 ["step"] = step.Text,
                 ["kind"] = KindName(step.Kind),
                 ["at"] = AutoLog.Time(at),
-                ["result"] = result.State == StepState.Failed ? "failed: " + AutoLog.OneLine(result.Reason) : "ok",
+                ["result"] = result.State == StepState.Failed ? "failed: " + AutoLog.OneLine(result.Reason) : AutoLog.Ok,
             };
             foreach (var property in fields.Properties())
             {
