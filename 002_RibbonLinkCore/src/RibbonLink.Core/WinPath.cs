@@ -5,17 +5,17 @@ using System.Collections.Generic;
 using System.Text;
 
 /// <summary>
-/// Windows 形式のパスを、実行環境に関係なく Windows と同じ規則で扱う。
-/// Windows 上では <c>System.IO.Path</c> に委ね、それ以外では <see cref="OffWindows"/> で代替する。
+/// Handles Windows-style paths by the same rules as Windows, whatever platform it runs on.
+/// On Windows it leaves them to <c>System.IO.Path</c>; elsewhere <see cref="OffWindows"/> stands in.
 /// </summary>
 public static class WinPath
 {
     private static readonly bool OnWindows = System.IO.Path.DirectorySeparatorChar == '\\';
 
     /// <summary>
-    /// Windows のパスに使えない文字を返す。
+    /// Returns the characters a Windows path may not contain.
     /// </summary>
-    /// <returns>使えない文字の配列。</returns>
+    /// <returns>The characters not allowed.</returns>
     public static char[] InvalidPathChars()
     {
         if (!OnWindows)
@@ -27,9 +27,9 @@ public static class WinPath
     }
 
     /// <summary>
-    /// Windows のファイル名に使えない文字を返す。
+    /// Returns the characters a Windows file name may not contain.
     /// </summary>
-    /// <returns>使えない文字の配列。</returns>
+    /// <returns>The characters not allowed.</returns>
     public static char[] InvalidFileNameChars()
     {
         if (!OnWindows)
@@ -41,62 +41,62 @@ public static class WinPath
     }
 
     /// <summary>
-    /// <paramref name="path"/> がルートを含むかどうか。
+    /// Whether <paramref name="path"/> includes a root.
     /// </summary>
-    /// <param name="path">調べるパス。</param>
-    /// <returns>ルートを含めば <see langword="true"/>。</returns>
+    /// <param name="path">The path to check.</param>
+    /// <returns><see langword="true"/> when it includes a root.</returns>
     public static bool IsPathRooted(string path) =>
         OnWindows ? System.IO.Path.IsPathRooted(path) : OffWindows.IsPathRooted(path);
 
     /// <summary>
-    /// パスを結合する。
+    /// Joins path parts into one path.
     /// </summary>
-    /// <param name="parts">結合する部分。</param>
-    /// <returns>結合したパス。</returns>
+    /// <param name="parts">The parts to join.</param>
+    /// <returns>The joined path.</returns>
     public static string Combine(params string[] parts) =>
         OnWindows ? System.IO.Path.Combine(parts) : OffWindows.Combine(parts);
 
     /// <summary>
-    /// パスのファイル名部分を返す。
+    /// Returns the file name part of a path.
     /// </summary>
-    /// <param name="path">パス。</param>
-    /// <returns>ファイル名。</returns>
+    /// <param name="path">The path.</param>
+    /// <returns>The file name.</returns>
     public static string GetFileName(string path) =>
         OnWindows ? System.IO.Path.GetFileName(path) : OffWindows.GetFileName(path);
 
     /// <summary>
-    /// パスの拡張子を除いたファイル名を返す。
+    /// Returns the file name of a path without its extension.
     /// </summary>
-    /// <param name="path">パス。</param>
-    /// <returns>拡張子を除いたファイル名。</returns>
+    /// <param name="path">The path.</param>
+    /// <returns>The file name without its extension.</returns>
     public static string GetFileNameWithoutExtension(string path) =>
         OnWindows ? System.IO.Path.GetFileNameWithoutExtension(path) : OffWindows.GetFileNameWithoutExtension(path);
 
     /// <summary>
-    /// パスのディレクトリ部分を返す。
+    /// Returns the directory part of a path.
     /// </summary>
-    /// <param name="path">パス。</param>
-    /// <returns>ディレクトリ部分。</returns>
+    /// <param name="path">The path.</param>
+    /// <returns>The directory part.</returns>
     public static string GetDirectoryName(string path) =>
         OnWindows ? System.IO.Path.GetDirectoryName(path) : OffWindows.GetDirectoryName(path);
 
     /// <summary>
-    /// パスを絶対パスに正規化する。
+    /// Resolves a path to an absolute path.
     /// </summary>
-    /// <param name="path">パス。</param>
-    /// <returns>絶対パス。</returns>
+    /// <param name="path">The path.</param>
+    /// <returns>The absolute path.</returns>
     public static string GetFullPath(string path) =>
         OnWindows ? System.IO.Path.GetFullPath(path) : OffWindows.GetFullPath(path);
 
     /// <summary>
-    /// Windows 以外の環境で Windows のパス規則を再現する実装。
+    /// Reproduces the Windows path rules on platforms other than Windows.
     /// </summary>
     public static class OffWindows
     {
         /// <summary>
-        /// Windows のパスに使えない文字を返す。
+        /// Returns the characters a Windows path may not contain.
         /// </summary>
-        /// <returns>使えない文字の配列。</returns>
+        /// <returns>The characters not allowed.</returns>
         public static char[] InvalidPathChars()
         {
             // 1) '|'
@@ -113,9 +113,9 @@ public static class WinPath
         }
 
         /// <summary>
-        /// Windows のファイル名に使えない文字を返す。
+        /// Returns the characters a Windows file name may not contain.
         /// </summary>
-        /// <returns>使えない文字の配列。</returns>
+        /// <returns>The characters not allowed.</returns>
         public static char[] InvalidFileNameChars()
         {
             // 1) '"' '<' '>' '|' ':' '*' '?' '\\' '/'
@@ -132,27 +132,27 @@ public static class WinPath
         }
 
         /// <summary>
-        /// Windows 形式のパス（ドライブ、UNC、バックスラッシュ区切り）かどうか。
+        /// Whether a path is Windows-shaped (a drive, UNC, or backslash separators).
         /// </summary>
-        /// <param name="path">調べるパス。</param>
-        /// <returns>Windows 形式なら <see langword="true"/>。</returns>
+        /// <param name="path">The path to check.</param>
+        /// <returns><see langword="true"/> when it is Windows-shaped.</returns>
         public static bool IsWindowsShaped(string path) =>
                HasDrive(path)
             || path.StartsWith(@"\\", StringComparison.Ordinal)
             || (path.IndexOf('\\') >= 0 && !path.StartsWith("/", StringComparison.Ordinal));
 
         /// <summary>
-        /// <paramref name="path"/> がルートを含むかどうか。
+        /// Whether <paramref name="path"/> includes a root.
         /// </summary>
-        /// <param name="path">調べるパス。</param>
-        /// <returns>ルートを含めば <see langword="true"/>。</returns>
+        /// <param name="path">The path to check.</param>
+        /// <returns><see langword="true"/> when it includes a root.</returns>
         public static bool IsPathRooted(string path) => path.Length > 0 && (IsSeparator(path[0]) || HasDrive(path));
 
         /// <summary>
-        /// パスを結合する。
+        /// Joins path parts into one path.
         /// </summary>
-        /// <param name="parts">結合する部分。</param>
-        /// <returns>結合したパス。</returns>
+        /// <param name="parts">The parts to join.</param>
+        /// <returns>The joined path.</returns>
         public static string Combine(params string[] parts)
         {
             string result = string.Empty;
@@ -189,10 +189,10 @@ public static class WinPath
         }
 
         /// <summary>
-        /// パスのファイル名部分を返す。
+        /// Returns the file name part of a path.
         /// </summary>
-        /// <param name="path">パス。</param>
-        /// <returns>ファイル名。</returns>
+        /// <param name="path">The path.</param>
+        /// <returns>The file name.</returns>
         public static string GetFileName(string path)
         {
             if (!IsWindowsShaped(path))
@@ -213,10 +213,10 @@ public static class WinPath
         }
 
         /// <summary>
-        /// パスの拡張子を除いたファイル名を返す。
+        /// Returns the file name of a path without its extension.
         /// </summary>
-        /// <param name="path">パス。</param>
-        /// <returns>拡張子を除いたファイル名。</returns>
+        /// <param name="path">The path.</param>
+        /// <returns>The file name without its extension.</returns>
         public static string GetFileNameWithoutExtension(string path)
         {
             if (!IsWindowsShaped(path))
@@ -232,10 +232,10 @@ public static class WinPath
         }
 
         /// <summary>
-        /// パスのディレクトリ部分を返す。
+        /// Returns the directory part of a path.
         /// </summary>
-        /// <param name="path">パス。</param>
-        /// <returns>ディレクトリ部分。ルートだけなら <see langword="null"/>。</returns>
+        /// <param name="path">The path.</param>
+        /// <returns>The directory part; <see langword="null"/> when the path is only a root.</returns>
         public static string GetDirectoryName(string path)
         {
             if (!IsWindowsShaped(path))
@@ -264,10 +264,10 @@ public static class WinPath
         }
 
         /// <summary>
-        /// パスを絶対パスに正規化する。ドライブ付きの絶対パスと UNC だけを自前で扱う。
+        /// Resolves a path to an absolute path. Only drive paths with a root and UNC paths are handled here.
         /// </summary>
-        /// <param name="path">パス。</param>
-        /// <returns>絶対パス。</returns>
+        /// <param name="path">The path.</param>
+        /// <returns>The absolute path.</returns>
         public static string GetFullPath(string path)
         {
             int rootLength = RootLength(path);
@@ -324,7 +324,7 @@ public static class WinPath
             path.Length >= 2 && path[1] == ':' && ((path[0] >= 'A' && path[0] <= 'Z') || (path[0] >= 'a' && path[0] <= 'z'));
 
         /// <summary>
-        /// パスのルート部分の長さ。
+        /// The length of a path's root.
         /// </summary>
         private static int RootLength(string path)
         {
@@ -350,7 +350,7 @@ public static class WinPath
         }
 
         /// <summary>
-        /// 区切り文字を \ にそろえ、先頭以外の連続した区切りをまとめる。
+        /// Makes every separator a \ and merges runs of separators, except at the start.
         /// </summary>
         private static string Backslashed(string path)
         {
