@@ -5,8 +5,8 @@ using RibbonLink.Core.Geometry;
 namespace RibbonLink.Core.Protocol
 {
     /// <summary>
-    /// 오브젝트를 만진 결과.
-    /// 묶음(batch) 한 건마다 붙여 보낸다.
+    /// The outcome of an upsert or delete: the marks that went through and those that failed.
+    /// Sent once for each batch, whose number it echoes.
     /// </summary>
     public sealed record Result(
         ulong Batch,
@@ -31,11 +31,11 @@ namespace RibbonLink.Core.Protocol
     }
 
     /// <summary>
-    /// 사람이 오브젝트를 옮기거나 문자를 고치거나 지웠다는 알림.
+    /// Tells that someone moved a markup, changed its text or deleted it.
     /// </summary>
-    /// <param name="Moved">이동 변환. 이동이 아니면 null</param>
-    /// <param name="Text">문자 내용. 바뀌지 않았으면 null</param>
-    /// <param name="Deleted">지움</param>
+    /// <param name="Moved">The move, as a transform; null when it was not moved.</param>
+    /// <param name="Text">The new text; null when it did not change.</param>
+    /// <param name="Deleted">Whether it was deleted.</param>
     public sealed record Changed(
         string Link, string Sheet, string Nm,
         Affine2? Moved, string? Text, bool Deleted) : Msg
@@ -65,9 +65,9 @@ namespace RibbonLink.Core.Protocol
     }
 
     /// <summary>
-    /// 스레드 하나를 검토한 결과.
+    /// A review on one markup's thread: a reply, with a status when one was set.
     /// </summary>
-    /// <param name="Status">null이면 보내지 않는다</param>
+    /// <param name="Status">Left out of the message when null.</param>
     public sealed record Review(string Link, string Sheet, string Nm, string? Status, Reply Reply) : Msg
     {
         public override string Kind => "review";
@@ -93,7 +93,7 @@ namespace RibbonLink.Core.Protocol
     }
 
     /// <summary>
-    /// 시트를 화면에 보이고, Nm이 있으면 그 오브젝트로 이동하라는 요청.
+    /// Asks to show the sheet and, when Nm is given, to go to that markup.
     /// </summary>
     public sealed record Show(string Link, string Sheet, string? Nm) : Msg
     {
@@ -111,7 +111,7 @@ namespace RibbonLink.Core.Protocol
     }
 
     /// <summary>
-    /// 화면에서 시트를 바꿨다는 알림.
+    /// Tells that something on a linked sheet changed in Revit.
     /// </summary>
     public sealed record SheetChanged(string Link, string Sheet) : Msg
     {
@@ -128,7 +128,7 @@ namespace RibbonLink.Core.Protocol
     }
 
     /// <summary>
-    /// 시트를 내보내라는 요청. Sheets는 내보낼 시트 목록이다.
+    /// Asks to export sheets to a new PDF. Sheets lists the sheets to export.
     /// </summary>
     public sealed record Export(string Link, IReadOnlyList<string> Sheets) : Msg
     {
