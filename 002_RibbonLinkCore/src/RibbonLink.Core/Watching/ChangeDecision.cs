@@ -6,14 +6,14 @@ using RibbonLink.Core.Geometry;
 using RibbonLink.Core.Protocol;
 
 /// <summary>
-/// 登録時の測位から計測したスナップショット。
+/// A markup as it was recorded, taken when a change to it is first noticed.
 /// </summary>
-/// <param name="Link">相手の UUID。</param>
-/// <param name="Sheet">シート名。</param>
-/// <param name="Nm">寸法マーク名。</param>
-/// <param name="Elements">寸法値が参照している要素の ElementId（Revit の Int64 値）。</param>
-/// <param name="Anchor">測位点の座標。無い寸法では <see langword="null"/>。</param>
-/// <param name="Text">寸法値の文字列。未記載では <see langword="null"/>。</param>
+/// <param name="Link">The link's id (a UUID).</param>
+/// <param name="Sheet">The sheet's UniqueId.</param>
+/// <param name="Nm">The markup's name.</param>
+/// <param name="Elements">The ElementIds of the elements written for the markup (Revit's Int64 values).</param>
+/// <param name="Anchor">Where its first element sat on the sheet, as recorded. <see langword="null"/> when none was recorded.</param>
+/// <param name="Text">The text of its text note, as recorded. <see langword="null"/> when it has none.</param>
 public sealed record MarkSnapshot(
     string Link,
     string Sheet,
@@ -23,25 +23,25 @@ public sealed record MarkSnapshot(
     string? Text);
 
 /// <summary>
-/// Revit 側を現在の状態で再計測した観測値。
+/// The markup read again from Revit as it is now.
 /// </summary>
-/// <param name="ElementsLeft">存命の参照要素の数。これが 0 以下になったときにだけ「削除」と判定する。</param>
-/// <param name="Anchor">測位点の現在座標。</param>
-/// <param name="Text">寸法値の現在の文字列。</param>
+/// <param name="ElementsLeft">How many of its elements still exist. Only when this is 0 or less is the markup taken as deleted.</param>
+/// <param name="Anchor">Where its first element sits on the sheet now.</param>
+/// <param name="Text">The text of its text note now.</param>
 public sealed record MarkObservation(
     int ElementsLeft,
     Pt? Anchor,
     string? Text);
 
 /// <summary>
-/// 寸法マークの状態変化。
-/// 何も変わっていなければ <see langword="null"/>。
+/// How a markup changed.
+/// When nothing changed, <see cref="ChangeDecision.Decide"/> gives <see langword="null"/> instead.
 /// </summary>
-/// <param name="Deleted">参照要素が全滅し、寸法値を削除する。</param>
-/// <param name="Moved">測位点の変位。</param>
-/// <param name="Text">寸法値の新しい文字列。変わっていなければ <see langword="null"/>。</param>
-/// <param name="NewAnchor">更新後の測位点座標。スナップショットに反映して再発火を防ぐ。</param>
-/// <param name="NewText">更新後の寸法値文字列。スナップショットに反映して再発火を防ぐ。</param>
+/// <param name="Deleted">All its elements are gone: the markup was deleted.</param>
+/// <param name="Moved">How far the anchor moved, as a translation. <see langword="null"/> when it did not move.</param>
+/// <param name="Text">The new text, with LF line ends. <see langword="null"/> when it did not change.</param>
+/// <param name="NewAnchor">The anchor to record from now on; stored with the markup so the same move is not reported again.</param>
+/// <param name="NewText">The text to record from now on, as Revit has it; stored with the markup so the same edit is not reported again.</param>
 public sealed record MarkChange(
     bool Deleted,
     Affine2? Moved,
@@ -50,21 +50,21 @@ public sealed record MarkChange(
     string? NewText);
 
 /// <summary>
-/// 寸法マークのスナップショットと再計測値から状態変化を決める純粋な判定。
+/// Decides how a markup changed from its snapshot and a fresh reading, with no side effects.
 /// </summary>
 public static class ChangeDecision
 {
     /// <summary>
-    /// 測位点の変位をノイズとみなす閾値（フィート。ミリ以下の差は引かない）。
+    /// How far the anchor may shift and still count as not moved (feet; 1e-4 ft is about 0.03 mm).
     /// </summary>
     public const double MoveToleranceFt = 1e-4;
 
     /// <summary>
-    /// 観測と記録を突き合わせて状態変化を決める。
+    /// Compares the observation with the record and decides what changed.
     /// </summary>
-    /// <param name="before">登録時のスナップショット。</param>
-    /// <param name="after">再計測した現在の観測値。</param>
-    /// <returns>変化があれば内容、無ければ <see langword="null"/>。</returns>
+    /// <param name="before">The markup as recorded.</param>
+    /// <param name="after">The markup as read again now.</param>
+    /// <returns>The change when there is one; otherwise <see langword="null"/>.</returns>
     public static MarkChange? Decide(MarkSnapshot before, MarkObservation after)
     {
         if (after.ElementsLeft <= 0)
@@ -97,28 +97,28 @@ public static class ChangeDecision
     }
 
     /// <summary>
-    /// 測位点が動いたとみなすかどうか。
+    /// Whether the anchor counts as moved.
     /// </summary>
-    /// <param name="stored">記録された座標。</param>
-    /// <param name="now">現在の座標。</param>
-    /// <returns>閾値 <see cref="MoveToleranceFt"/> を超えて動いていれば <see langword="true"/>。</returns>
+    /// <param name="stored">The recorded position.</param>
+    /// <param name="now">The current position.</param>
+    /// <returns><see langword="true"/> when both are known and it moved further than <see cref="MoveToleranceFt"/>.</returns>
     public static bool AnchorMoved(Pt? stored, Pt? now) =>
         stored.HasValue && now.HasValue && stored.Value.DistanceTo(now.Value) > MoveToleranceFt;
 
     /// <summary>
-    /// Revit（.NET）の文字列の改行をそろえる。CR と CRLF を LF にそろえる。
+    /// Evens out the line ends of a Revit (.NET) string: CR and CRLF become LF.
     /// </summary>
-    /// <param name="revitText">Revit の寸法値文字列。</param>
-    /// <returns>LF にそろえた文字列。</returns>
+    /// <param name="revitText">Text as Revit gives it.</param>
+    /// <returns>The text with LF line ends.</returns>
     public static string ToRibbonText(string revitText) =>
         revitText.Replace("\r\n", "\n").Replace('\r', '\n');
 
     /// <summary>
-    /// 変化しているスナップショットから、送るメッセージ（<see cref="Changed"/>）を作る。
+    /// Builds the message to send (<see cref="Changed"/>) for a markup that changed.
     /// </summary>
-    /// <param name="before">登録時のスナップショット。</param>
-    /// <param name="change">判定結果。</param>
-    /// <returns>送るメッセージ。</returns>
+    /// <param name="before">The markup as recorded.</param>
+    /// <param name="change">The change decided.</param>
+    /// <returns>The message to send.</returns>
     public static Changed ToMessage(MarkSnapshot before, MarkChange change) =>
         new(before.Link, before.Sheet, before.Nm, change.Moved, change.Text, change.Deleted);
 }
