@@ -3,10 +3,10 @@ namespace RibbonLink.Core.Watching;
 using RibbonLink.Core.Geometry;
 
 /// <summary>
-/// 曲線の三点（始点・終点・中点）。
+/// A curve by three points (its two ends and, for an arc, its midpoint).
 /// </summary>
-/// <param name="IsArc">円弧かどうか。</param>
-/// <param name="A">一方の端点。</param>
-/// <param name="B">もう一方の端点。</param>
-/// <param name="M">中点。</param>
+/// <param name="IsArc">Whether it is an arc.</param>
+/// <param name="A">One end.</param>
+/// <param name="B">The other end.</param>
+/// <param name="M">The arc's midpoint; unused for a line.</param>
 public readonly record struct CurveData(bool IsArc, Pt A, Pt B, Pt M);
